@@ -181,8 +181,10 @@ namespace EducateMeWriter
             mnuFile.DropDownItems.Add("Save...", null, new EventHandler(this.mnuSave_Click));
             mnuFile.DropDownItems.Add("Log in...", null, new EventHandler(this.mnuLogin_Click));
             menuStrip1.Items.Add(mnuFile);
+            this.toolbox1.Name = "toolbox1";
             this.toolbox1.Dock = DockStyle.Left;
             this.toolbox1.Width = 180;
+            this.panSheet.Name = "panSheet";
             this.panSheet.Dock = DockStyle.Fill;
             this.panSheet.FlowDirection = FlowDirection.TopDown;
             this.panSheet.WrapContents = false;
@@ -191,7 +193,9 @@ namespace EducateMeWriter
             this.panSheet.BackColor = System.Drawing.Color.White;
             this.panSheet.DragEnter += new DragEventHandler(this.panSheet_DragEnter);
             this.panSheet.DragDrop += new DragEventHandler(this.panSheet_DragDrop);
+            this.gridWorksheet.Name = "gridWorksheet";
             this.gridWorksheet.Dock = DockStyle.Fill;
+            this.gridActivity.Name = "gridActivity";
             this.gridActivity.Dock = DockStyle.Bottom;
             this.gridActivity.Height = 150;
             this.gridActivity.PropertyValueChanged += new PropertyValueChangedEventHandler(this.gridActivity_PropertyValueChanged);
@@ -199,7 +203,7 @@ namespace EducateMeWriter
             panRight.Width = 280;
             panRight.Controls.Add(this.gridWorksheet);
             panRight.Controls.Add(this.gridActivity);
-            this.ClientSize = new System.Drawing.Size(1024, 640);
+            this.ClientSize = new System.Drawing.Size(1150, 700);
             this.Controls.Add(this.panSheet);
             this.Controls.Add(this.toolbox1);
             this.Controls.Add(panRight);

@@ -43,14 +43,14 @@ namespace EducateMeWriter.Designers.DesignerControls
             this.SuspendLayout();
             lblNumerator.Text = "Numerator";
             lblNumerator.Location = new System.Drawing.Point(5, 10);
-            lblNumerator.Size = new System.Drawing.Size(75, 13);
+            lblNumerator.AutoSize = true;
             this.numNumerator.Location = new System.Drawing.Point(85, 8);
             this.numNumerator.Size = new System.Drawing.Size(70, 20);
             this.numNumerator.Maximum = 999;
             this.numNumerator.Value = 1;
             lblDenominator.Text = "Denominator";
             lblDenominator.Location = new System.Drawing.Point(5, 40);
-            lblDenominator.Size = new System.Drawing.Size(75, 13);
+            lblDenominator.AutoSize = true;
             this.numDenominator.Location = new System.Drawing.Point(85, 38);
             this.numDenominator.Size = new System.Drawing.Size(70, 20);
             this.numDenominator.Minimum = 1;
@@ -58,7 +58,7 @@ namespace EducateMeWriter.Designers.DesignerControls
             this.numDenominator.Value = 2;
             lblDisplay.Text = "Display";
             lblDisplay.Location = new System.Drawing.Point(5, 70);
-            lblDisplay.Size = new System.Drawing.Size(75, 13);
+            lblDisplay.AutoSize = true;
             this.cmbDisplay.DropDownStyle = ComboBoxStyle.DropDownList;
             this.cmbDisplay.Items.AddRange(Enum.GetNames(typeof(ActivityFractions.FractionDisplay)));
             this.cmbDisplay.Location = new System.Drawing.Point(85, 67);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
+using EducateMeCommon;
 using EducateMeCommon.Worksheets;
 using EducateMeWriter.Designers;
 using MemoryGuardian;
@@ -98,6 +99,14 @@ namespace EducateMeWriter
         /// </summary>
         internal bool SaveWorksheet(string path)
         {
+            if (!SaveDesigners())
+                return false;
+            ws.Save(path);
+            return true;
+        }
+
+        private bool SaveDesigners()
+        {
             foreach (ActivityDesigner designer in panSheet.Controls)
             {
                 if (designer.Save() == null)
@@ -106,8 +115,25 @@ namespace EducateMeWriter
                     return false;
                 }
             }
-            ws.Save(path);
             return true;
+        }
+
+        /// <summary>
+        /// Logs in to the web service with what frmLogin returned and sends it the worksheet, which
+        /// it lists for the account's children. Returns the service's answer, "OK" when kept.
+        /// </summary>
+        internal string Publish()
+        {
+            if (!SaveDesigners())
+                return "";
+            DynaSoap soap = new DynaSoap(URL, "http://tempuri.org/");
+            string uid = soap.Request("Login", new string[] { "username", "password" }, new string[] { Username, Password });
+            int id;
+            if (!int.TryParse(uid, out id) || id < 0)
+                return "Log in refused: " + uid;
+            soap.UID = id;
+            soap.Pass = Password;
+            return soap.AuthRequest("PublishWorksheet", new string[] { "worksheet" }, new string[] { Convert.ToBase64String(ws.SaveToBytes()) });
         }
 
         internal void OpenWorksheet(string path)
@@ -167,6 +193,14 @@ namespace EducateMeWriter
             login.Dispose();
         }
 
+        private void mnuPublish_Click(object sender, EventArgs e)
+        {
+            if (URL == null)
+                mnuLogin_Click(sender, e);
+            if (URL != null)
+                MessageBox.Show(Publish());
+        }
+
         private void InitializeComponent()
         {
             this.toolbox1 = new Toolbox();
@@ -180,6 +214,7 @@ namespace EducateMeWriter
             mnuFile.DropDownItems.Add("Open...", null, new EventHandler(this.mnuOpen_Click));
             mnuFile.DropDownItems.Add("Save...", null, new EventHandler(this.mnuSave_Click));
             mnuFile.DropDownItems.Add("Log in...", null, new EventHandler(this.mnuLogin_Click));
+            mnuFile.DropDownItems.Add("Publish...", null, new EventHandler(this.mnuPublish_Click));
             menuStrip1.Items.Add(mnuFile);
             this.toolbox1.Name = "toolbox1";
             this.toolbox1.Dock = DockStyle.Left;

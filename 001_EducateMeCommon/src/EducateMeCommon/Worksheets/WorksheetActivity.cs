@@ -75,12 +75,12 @@ namespace EducateMeCommon.Worksheets
         }
 
         /// <summary>
-        /// Reads the Image element the reader stands on, as WriteImage wrote it.
+        /// Reads the Image element the reader stands on, as WriteImage wrote it, and leaves the
+        /// reader on its end tag, so the elements after it can be read as siblings.
         /// </summary>
         protected Image ReadImage(XmlTextReader xmlr)
         {
-            byte[] b = new byte[int.Parse(xmlr.GetAttribute("Length"))];
-            xmlr.ReadBase64(b, 0, b.Length);
+            byte[] b = Convert.FromBase64String(xmlr.ReadString());
             MemoryStream str = new MemoryStream(b);
             Image img = Image.FromStream(str);
             Bitmap bmp = new Bitmap(img);

@@ -214,9 +214,8 @@ namespace EducateMeCommon.Worksheets
             string prec="";
             for (int i = 0; i < precision.Length; i++)
                 prec += precision[i].ToString()+",";
-            // Drops the trailing comma; a single one-digit value such as "5," is two characters
-            // and keeps its comma.
-            if (prec.Length > 2)
+            // Drops the trailing comma.
+            if (prec.Length > 0)
                 prec = prec.Substring(0, prec.Length - 1);
             WriteAttribute(xmlwr, "Prec", prec);
             WriteAttribute(xmlwr, "Easy", easymode.ToString());

@@ -277,9 +277,9 @@ namespace EducateMeCommon.Worksheets
         }
 
         /// <summary>
-        /// Clears the highlights first. Each Select(i, 1) raises SelectionChanged, which highlights
-        /// that character and runs Evaluate, so the correct flag updates as it goes. Spaces are
-        /// skipped to match Evaluate.
+        /// Clears the highlights first. Each character is selected and then handled as a selection,
+        /// which highlights it and runs Evaluate (Mono raises SelectionChanged before Select sets
+        /// the length). Spaces are skipped to match Evaluate.
         /// </summary>
         public override void Solve()
         {
@@ -289,7 +289,10 @@ namespace EducateMeCommon.Worksheets
             {
                 if (Answer[i])
                     if (txtAnswer.Text[i] != ' ')
+                    {
                         txtAnswer.Select(i, 1);
+                        txtAnswer_SelectionChanged(txtAnswer, EventArgs.Empty);
+                    }
             }
         }
     }

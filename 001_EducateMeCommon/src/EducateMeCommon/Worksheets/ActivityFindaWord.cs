@@ -225,9 +225,10 @@ namespace EducateMeCommon.Worksheets
                                     possiblePosition = new Rectangle(p, new Size(Random2.GetNext(0, 2) * word.Length, Random2.GetNext(0, 2) * word.Length));
                             }
 
-                            // Directions where the rectangle's far corner falls outside the grid
-                            // are rejected before any cells are checked.
-                            if (possiblePosition.Right < gridsize && possiblePosition.Right > 0 && possiblePosition.Bottom < gridsize && possiblePosition.Bottom > 0)
+                            // Directions where the word's last letter falls outside the grid are
+                            // rejected before any cells are checked.
+                            int lastX = p.X + Math.Sign(possiblePosition.Width) * (word.Length - 1), lastY = p.Y + Math.Sign(possiblePosition.Height) * (word.Length - 1);
+                            if (lastX >= 0 && lastX < gridsize && lastY >= 0 && lastY < gridsize)
                             {
                                 // This code iterates through each letter checking if the position is taken:
                                 bool isGood = false;

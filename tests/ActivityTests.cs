@@ -35,7 +35,7 @@ namespace EducateMe.Tests
                 case "FillBlanks": return new ActivityFillBlanks("Fill in the blanks", new[] { "The cat", "sat", "on the", "mat", "." }, false);
                 case "FindaWord":
                     ActivityFindaWord f = new ActivityFindaWord(new[] { "ZEBRA", "HORSE", "GOAT" }, false);
-                    Assert.True(f.CreatedSuccessfully);
+                    Assert.True(f.CreatedSuccessfully && new ActivityFindaWord(new[] { "ZEBRA" }, true).CreatedSuccessfully);
                     return f;
                 case "Fractions":
                     return new ActivityFractions(new[] { new ActivityFractions.Fraction(1, 2, ActivityFractions.FractionDisplay.Normal),

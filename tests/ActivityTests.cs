@@ -154,7 +154,7 @@ namespace EducateMe.Tests
             WorksheetActivity a = back.Activities[0];
             Assert.Equal("Activity" + kind, a.GetType().Name);
             Assert.Equal(3, a.MarkWeighting);
-            Assert.NotNull(a.GetHTMLPreview());
+            Assert.Equal(kind == "Template", a.GetHTMLPreview() == "");
             List<string> marks = new List<string>();
             a.Evaluated += (s, attempted, correct) => marks.Add(attempted + "/" + correct);
             using (Form form = new Form())

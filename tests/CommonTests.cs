@@ -157,6 +157,7 @@ namespace EducateMe.Tests
                     ctx.Response.Close();
                 }
             });
+            server.IsBackground = true;
             server.Start();
 
             DynaSoap soap = new DynaSoap(url, "http://tempuri.org/");

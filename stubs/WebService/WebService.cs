@@ -12,7 +12,7 @@ using System.Security;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using EducateMeCommon.Worksheets;
+using EducateMeCommon;
 
 namespace StandIn
 {
@@ -236,20 +236,22 @@ namespace StandIn
                 case "RenewChild":
                     return child == null ? "ERROR: unknown child" : "OK";
                 case "PublishWorksheet":
-                    // listed for every child of the publishing account
-                    byte[] data = Convert.FromBase64String(f["worksheet"]);
-                    Worksheet ws = new Worksheet(data);
-                    store.Sheets.RemoveAll(x => x.Account == a.ID && x.ID == ws.ID);
+                    // listed for every child of the publishing account; only the sheet's ID and
+                    // name are read, as its activities are controls that need a display
+                    XmlTextReader ws = new XmlTextReader(Zip.Decompress(Convert.FromBase64String(f["worksheet"])));
+                    ws.XmlResolver = null;
+                    ws.ReadToFollowing("Worksheet");
                     Sheet sheet = new Sheet();
                     sheet.Account = a.ID;
-                    sheet.ID = ws.ID;
+                    sheet.ID = long.Parse(ws.GetAttribute("ID"));
                     sheet.Link = ++store.LastLink;
-                    sheet.Name = ws.SheetName;
+                    sheet.Name = ws.GetAttribute("Name");
+                    store.Sheets.RemoveAll(x => x.Account == a.ID && x.ID == sheet.ID);
                     sheet.Data = f["worksheet"];
                     store.Sheets.Add(sheet);
                     Message msg = new Message();
                     msg.SchoolCode = a.SchoolCode;
-                    msg.Text = ("New worksheet: " + ws.SheetName + " (" + a.FullName + ")").Replace(";", ",");
+                    msg.Text = ("New worksheet: " + sheet.Name + " (" + a.FullName + ")").Replace(";", ",");
                     store.Messages.Add(msg);
                     return "OK";
                 case "AuthAndList":

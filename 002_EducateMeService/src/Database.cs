@@ -538,7 +538,7 @@ namespace EducateMeService
 
         public bool WorksheetExists(long id)
         {
-            return this.Exists("select ID from exam_answers where ID=" + id.ToString() + ";");
+            return this.Exists("select ID from worksheets where ID=" + id.ToString() + ";");
 
         }
 

@@ -181,7 +181,7 @@ namespace EducateMeService
                     if (Server.database.WorksheetExists(ids[0]))
                     {
                         Server.Log("Sending receipt for downloaded file(s) due to user '" + uname + "'.");
-                        int userID = Server.database.GetInt("select ID from user where username='" + (uname ?? "").Replace("'", "''") + "'");
+                        int userID = Server.database.GetInt("select ID from users where username='" + (uname ?? "").Replace("'", "''") + "'");
                         // An attempt row is inserted only when none exists yet, so results from
                         // earlier attempts are kept.
                         if (Server.database.GetInt("select count(*) from attempts where user_id=" + userID + " and sheet_id=" + ids[0] + ";") == 0) // don't erase results for repeat attempts
@@ -273,7 +273,7 @@ namespace EducateMeService
         public static int UploadWorksheetResultsToWebservice()
         {
             int worksheetsUploaded = 0;
-            SQLiteDataReader reader = Server.database.Query("select attempts.result, user.username, attempts.sheet_id, user.id from attempts, awe_worksheets, user where awe_worksheets.id=attempts.sheet_id and user.id=attempts.user_id and attempts.needs_upload=1 and attempts.author_needs_result=1;");
+            SQLiteDataReader reader = Server.database.Query("select attempts.result, users.username, attempts.sheet_id, users.id from attempts, worksheets, users where worksheets.id=attempts.sheet_id and users.id=attempts.user_id and attempts.needs_upload=1 and attempts.author_needs_result=1;");
             while (reader.Read())
             {
                 // Index 0 to 2 hold grade, total marks and passing grade, in the order

@@ -67,7 +67,7 @@ namespace EducateMeService
         public const string aeq = "', schoolcode='";
         public const string aes = "';";
         public const string aeu = "/Service.asmx";
-        public const string aew = "";
+        public const string aew = ""; // no school code: the server is set without asking the web service
         public const string aey = "SETSERVER:OK";
         public const string afa = "GetSchoolName";
         public const string afc = "schoolcode";
@@ -402,7 +402,7 @@ namespace EducateMeService
         public const string mh = "date";
         public const string mj = "username";
         public const string ml = "details";
-        public const string mn = "yyyyMMddHHmmss";
+        public const string mn = "yyyyMMddHHmmss"; // digits only: the date goes into securityexceptions.date unquoted
         public const string mp = "ALLOWONLY:";
         public const string mr = "users";
         public const string mt = "ID";
@@ -428,7 +428,7 @@ namespace EducateMeService
         public const string oh = "SOFTWARE\\EducateMe";
         public const string oj = "Database";
         public const string ol = "Database loaded";
-        public const string oo = "select password from settings;";
+        public const string oo = "select password from settings;"; // the web account password is also the admin password
         public const string oq = "select onlinemode from settings;";
         public const string ot = "1";
         public const string ov = "select servicehost from settings;";
@@ -472,7 +472,7 @@ namespace EducateMeService
         public const string ru = "The time tracker stopped responding. You will be logged off.";
         public const string rw = "User '";
         public const string ry = "' logged off";
-        public const string sa = "Guest";
+        public const string sa = "Guest"; // an account that is logged off like a switched-away user
         public const string sc = "The guest account may not be used. You will be logged off.";
         public const string se = "User logged in: '";
         public const string sh = "Unlimited time of the last session ended";

@@ -14,3 +14,5 @@ CREATE TABLE servers (name VARCHAR(65535), url VARCHAR(65535));
 CREATE TABLE messages (ID INTEGER PRIMARY KEY, text VARCHAR(65535));
 -- The one settings row: the service reads and updates it; a new install starts offline (setup mode).
 INSERT INTO settings VALUES ('0', 'http://127.0.0.1:8080', '', '', '', '', '', 0);
+-- The school-mode server list: the web service stand-in on this machine (stubs/WebService, port 8080).
+INSERT INTO servers VALUES ('This computer', 'http://127.0.0.1:8080');

@@ -284,6 +284,22 @@ namespace EducateMeService
             return ret;
         }
         /// <summary>
+        /// Executes an SQLite query that returns no data; its ? marks take the values in order.
+        /// This method counts as database modification.
+        /// </summary>
+        public int NonQuery(string sql, params object[] values)
+        {
+            this.Open();
+            SQLiteCommand cmd = new SQLiteCommand(sql, this.conn);
+            foreach (object value in values)
+                cmd.Parameters.Add(new SQLiteParameter { Value = value });
+            int ret = cmd.ExecuteNonQuery();
+            cmd.Dispose();
+            this.SQLDataModified = true;
+            this.LastQuery = DateTime.Now;
+            return ret;
+        }
+        /// <summary>
         /// Inserts a row of data into a database table.
         /// Columns and data must have the same length.
         /// </summary>

@@ -9,6 +9,7 @@ namespace EducateMeService
   {
     public static void Main(string[] args)
     {
+      AppDomain.CurrentDomain.ProcessExit += AppDomain_ProcessTerminated;
       Server s = new Server();
       s.Run();
     }

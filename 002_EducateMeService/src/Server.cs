@@ -180,9 +180,9 @@ namespace EducateMeService
                 #region Establish IPC and load database
                 try
                 {
-                    timeTrackerSocket = new IPCSocket(12, IPCSocket.Direction.SENDER, IPCSocket.EncryptionLevel.NORMAL, 0);
-                    commandSocket = new IPCSocket(10, IPCSocket.Direction.RECEIVER, IPCSocket.EncryptionLevel.NORMAL, 0);
-                    switchUserSocket = new IPCSocket(14, IPCSocket.Direction.SENDER, IPCSocket.EncryptionLevel.NORMAL, 0);
+                    timeTrackerSocket = new IPCSocket(12, IPCSocket.Direction.Sender, IPCSocket.EncryptionLevel.AutoRollKey, 0);
+                    commandSocket = new IPCSocket(10, IPCSocket.Direction.Reciever, IPCSocket.EncryptionLevel.AutoRollKey, 0);
+                    switchUserSocket = new IPCSocket(14, IPCSocket.Direction.Sender, IPCSocket.EncryptionLevel.AutoRollKey, 0);
                     Log(StringTable.od);
                 }
                 catch

@@ -1,5 +1,6 @@
 using System;
 using MemoryGuardian;
+using EducateMeCommon;
 namespace EducateMeService
 {
 	public class UserAccount

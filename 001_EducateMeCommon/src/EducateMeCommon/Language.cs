@@ -7,6 +7,15 @@ namespace EducateMeCommon
     public static class Language
     {
         /// <summary>
+        /// The account-type words, shown in lists and stored in the users table.
+        /// </summary>
+        public const string AccountType_Child = "Child";
+        public const string AccountType_Adult = "Adult";
+        public const string AccountType_Blocked = "Blocked";
+        public const string AccountType_Guest = "Guest";
+        public const string AccountType_Orphan = "Missing";
+
+        /// <summary>
         /// Strings are looked up in the embedded LanguageText resources of this assembly.
         /// </summary>
         static ResourceManager rm = new ResourceManager("EducateMeCommon.Languages.LanguageText",

@@ -165,7 +165,7 @@ namespace EducateMeCommon
 
         public static void LogOff_FromService(bool switchingUser)
         {
-            File.AppendAllText(PathOf("logoffs"), DateTime.Now.ToString("u") + " " + GetLoggedInUser() + (switchingUser ? " (switching user)" : "") + Environment.NewLine);
+            File.AppendAllText(PathOf("logoffs"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + GetLoggedInUser() + (switchingUser ? " (switching user)" : "") + Environment.NewLine);
             File.WriteAllText(PathOf("loggedin"), "");
         }
 

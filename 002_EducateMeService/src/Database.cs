@@ -60,7 +60,8 @@ namespace EducateMeService
             // only open if not already open
             if (!this.SQLOpen)
             {
-
+                // A plain file found here (the first one, or one left open) is saved encrypted on Close
+                this.SQLDataModified = File.Exists(dbfile);
                 if (File.Exists(dbfile) == true)
                 {
                     // file exists and already decrypted
@@ -92,7 +93,6 @@ namespace EducateMeService
                     this.conn = new SQLiteConnection(@"Data Source=" + dbfile + @";Compress=True;");
                 this.conn.Open();
                 this.SQLOpen = true;
-                this.SQLDataModified = false;
                 this.LastQuery = DateTime.Now;
                 Server.Log("Database opened");
             }

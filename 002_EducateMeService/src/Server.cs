@@ -572,7 +572,7 @@ namespace EducateMeService
 
             }
 
-            if (loginFailed && loginFailedTime.AddMinutes(10) > DateTime.Now && LoginWebservice())
+            if (loginFailed && loginFailedTime.AddMinutes(10) < DateTime.Now && LoginWebservice())
             {
                 SynchroniseWithServer();
             }

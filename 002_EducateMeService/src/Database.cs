@@ -60,7 +60,8 @@ namespace EducateMeService
             // only open if not already open
             if (!this.SQLOpen)
             {
-
+                // A plain file found here (the first one, or one left open) is saved encrypted on Close
+                this.SQLDataModified = File.Exists(dbfile);
                 if (File.Exists(dbfile) == true)
                 {
                     // file exists and already decrypted
@@ -92,7 +93,6 @@ namespace EducateMeService
                     this.conn = new SQLiteConnection(@"Data Source=" + dbfile + @";Compress=True;");
                 this.conn.Open();
                 this.SQLOpen = true;
-                this.SQLDataModified = false;
                 this.LastQuery = DateTime.Now;
                 Server.Log("Database opened");
             }
@@ -277,6 +277,22 @@ namespace EducateMeService
         {
             this.Open();
             SQLiteCommand cmd = new SQLiteCommand(sql, this.conn);
+            int ret = cmd.ExecuteNonQuery();
+            cmd.Dispose();
+            this.SQLDataModified = true;
+            this.LastQuery = DateTime.Now;
+            return ret;
+        }
+        /// <summary>
+        /// Executes an SQLite query that returns no data; its ? marks take the values in order.
+        /// This method counts as database modification.
+        /// </summary>
+        public int NonQuery(string sql, params object[] values)
+        {
+            this.Open();
+            SQLiteCommand cmd = new SQLiteCommand(sql, this.conn);
+            foreach (object value in values)
+                cmd.Parameters.Add(new SQLiteParameter { Value = value });
             int ret = cmd.ExecuteNonQuery();
             cmd.Dispose();
             this.SQLDataModified = true;

@@ -20,7 +20,10 @@ namespace StandIn
     {
         HttpListener listener = new HttpListener();
         string folder;
-        Store store;
+        /// <summary>
+        /// What it was sent; it is locked while a call is answered.
+        /// </summary>
+        public Store store;
 
         public WebService(int port, string folder)
         {

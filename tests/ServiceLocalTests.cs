@@ -53,6 +53,12 @@ namespace EducateMe.Tests
                 Clock(h, "PROCESS;", false);
                 Clock(h, "PAUSE", true);
                 Clock(h, "RESUME", false);
+                h.Ask("ADMINpw", "ADMIN:");
+                h.Ask("MANAGE:PROGRAM:ADD;notepad;Notepad", "ADDPROGRAM:");
+                h.Ask("MANAGE:PROGRAM:REMOVE;Calculator", "REMOVEPROGRAM:");
+                h.Send("UNADMIN");
+                Clock(h, "PROCESS;notepad;Untitled;True", true);
+                Clock(h, "PROCESS;calc;Calculator;False", false);
             }
         }
 
@@ -94,7 +100,9 @@ namespace EducateMe.Tests
                 h.Ask("ADMINpw", "ADMIN:");
                 Assert.Equal(created, h.Ask("MANAGE:VOUCHER:VIEW", "VOUCHERS:"));
                 h.Send("UNADMIN");
+                long t = Ticks(h);
                 Assert.Equal("VOUCHER:30", h.Ask("REDEEM" + vouchers[0].Substring(0, 5).ToLower(), "VOUCHER:"));
+                Assert.InRange(Ticks(h) - t, 17990000000, 18000000000);
                 Assert.Equal("VOUCHER:INVALID", h.Ask("REDEEM" + vouchers[0].Substring(0, 5), "VOUCHER:"));
                 Assert.Equal("VOUCHER:INVALID", h.Ask("REDEEM#####", "VOUCHER:"));
                 Assert.Equal("VOUCHER:UNLIMITED", h.Ask("REDEEM" + vouchers[2].Substring(0, 5), "VOUCHER:"));
@@ -133,7 +141,7 @@ namespace EducateMe.Tests
                 h.LogIn("anna");
                 Assert.Equal("ISSCHOOL:True", h.Ask("ISSCHOOL", "ISSCHOOL:"));
                 Assert.Equal("UC:False", h.Ask("UC", "UC:"));
-                Assert.Null(h.Ask("PING", "", 1000));
+                Assert.Null(h.Ask("PING", "", 1000)); // no web service: no evaluation or expiry known
                 Assert.Equal("ISADMIN:False", h.Ask("ISADMIN", "ISADMIN:"));
                 Assert.Equal("MANAGE:DENIED", h.Ask("MANAGE:PROGRAM:LIST", "MANAGE:"));
                 Assert.Equal("ADMIN:DENIED", h.Ask("ADMINguess", "ADMIN:"));

@@ -134,6 +134,8 @@ namespace EducateMeService
                 pd.ProgramDescription, string.Join(";", GuardianToStringArray(pd.ProcessNames)), string.Join(";", GuardianToStringArray(pd.TitleNames)), pd.Unclocked ? 1 : 0);
             pd.ID = Server.database.GetInt("select last_insert_rowid();");
             programs.Add(pd);
+            if (pd.Unclocked)
+                userPrograms.Add(pd);
         }
 
         public bool RemoveProgram(string description)
@@ -144,6 +146,7 @@ namespace EducateMeService
             Server.database.NonQuery("delete from programs where ID=?;", pd.ID);
             Server.database.NonQuery("delete from programusers where program=?;", pd.ID);
             programs.Remove(pd);
+            userPrograms.Remove(pd);
             return true;
         }
 

@@ -74,6 +74,8 @@ namespace EducateMe.Tests
             return stand.store;
         }
 
+        const string Amy = "insert into users (username, access, dailyallowance, weekendallowance) values ('amy', 'Child', 36000000000, 36000000000);";
+
         string Online()
         {
             return "update settings set onlinemode='1', servicehost='" + host + "', username='parent', password='pw';";
@@ -129,8 +131,7 @@ namespace EducateMe.Tests
                 new ActivityFractions.Fraction(1, 4, ActivityFractions.FractionDisplay.Normal) }, new char[] { '+' }, false));
             Assert.Equal("OK", Auth("PublishWorksheet", "worksheet", Convert.ToBase64String(ws.SaveToBytes())));
 
-            using (ServiceHarness h = new ServiceHarness(new[] { "amy" }, Online(),
-                "insert into users (username, access, dailyallowance, weekendallowance) values ('amy', 'Child', 36000000000, 36000000000);"))
+            using (ServiceHarness h = new ServiceHarness(new[] { "amy" }, Online(), Amy))
             {
                 StandIn.Store s = State(x => x.Receipts.Count > 0 && x.Accounts[0].Hardware.Count > 0);
                 Assert.Equal("amy", s.Children.Single().Username);
@@ -151,8 +152,10 @@ namespace EducateMe.Tests
         public void S11_ActivationRefusedPasswordChangedAccountInfoAndUpdate()
         {
             File.WriteAllText(Path.Combine(folder, "EducateMeUpdate-2.0.exe"), "version 2.0");
-            using (ServiceHarness h = new ServiceHarness(new string[0], Online(), "update servers set url='" + host + "';"))
+            using (ServiceHarness h = new ServiceHarness(new[] { "amy" }, Online(), Amy, "update servers set url='" + host + "';"))
             {
+                // the admin session is kept on the logged-in user
+                h.LogIn("amy");
                 Assert.Equal("ADMIN:OK", h.Ask("ADMINpw", "ADMIN:"));
                 Assert.Equal("ACTIVATION:REFUSED", h.Ask("MANAGE:CODE;ABCD-1234", "ACTIVATION:"));
                 Assert.Equal("CODE:", h.Ask("MANAGE:CODE", "CODE:"));
@@ -187,6 +190,8 @@ namespace EducateMe.Tests
                 Assert.Equal("LOGIN:DENIED", h.Ask("SCHOOL:LOGIN;teacher;wrong", "LOGIN:"));
                 Assert.Equal("LOGIN:NOTMEMBER", h.Ask("SCHOOL:LOGIN;parent;pw", "LOGIN:"));
                 Assert.Equal("LOGIN:OK", h.Ask("SCHOOL:LOGIN;teacher;pw2", "LOGIN:"));
+                // the messages are downloaded and sent on by a thread that then closes the database
+                Assert.NotNull(h.Ask(null, "ASSIGNMENTS:"));
                 Assert.Equal("CODE:NONE", h.Ask("MANAGE:CODE", "CODE:"));
                 h.Send("SCHOOL:GOONLINE");
                 Assert.True(State(x => x.Accounts.Single(a => a.Username == "teacher").Online).Accounts.Single(a => a.Username == "teacher").Online);

@@ -510,7 +510,7 @@ namespace EducateMeService
         }
 
         /// <summary>
-        /// Saves a single worksheet
+        /// Saves a single worksheet; one not stored yet is inserted
         /// </summary>
         /// <param name="id">Worksheet ID</param>
         /// <param name="name">Worksheet name</param>
@@ -526,6 +526,8 @@ namespace EducateMeService
             SQLiteCommand cmd = new SQLiteCommand(sql, this.conn);
             cmd.Parameters.Add(p);
             int ret = cmd.ExecuteNonQuery();
+            if (ret == 0)
+                ret = this.NonQuery("insert into worksheets (ID, name, lastedited, sheetsize, data) values (?, ?, ?, ?, ?);", id, name.Replace("'", "^"), DateTime.Now.ToString("u"), data.Length, data);
 
             cmd.Dispose();
             this.LastQuery = DateTime.Now;

@@ -181,11 +181,12 @@ namespace EducateMeService
                     if (Server.database.WorksheetExists(ids[0]))
                     {
                         Server.Log("Sending receipt for downloaded file(s) due to user '" + uname + "'.");
-                        int userID = Server.database.GetInt("select ID from users where username='" + (uname ?? "").Replace("'", "''") + "'");
+                        int userID = Server.database.GetInt("select ID from users where username='" + (uname ?? "").Replace("'", "^") + "'");
                         // An attempt row is inserted only when none exists yet, so results from
                         // earlier attempts are kept.
                         if (Server.database.GetInt("select count(*) from attempts where user_id=" + userID + " and sheet_id=" + ids[0] + ";") == 0) // don't erase results for repeat attempts
-                            Server.database.Insert("attempts", new string[] { "user_id", "sheet_id", "last_updated", "result", "grade" }, new string[] { ("'" + userID + "'"), ids[0].ToString(), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), "0", "0" } );
+                            Server.database.Insert("attempts", new string[] { "user_id", "sheet_id", "last_updated", "result", "grade" }, new string[] { ("'" + userID + "'"), ids[0].ToString(), "'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "'", "0", "0" } );
+                        Server.database.NonQuery("insert into owns (owner, worksheet) select ?, ? where not exists (select 1 from owns where owner=? and worksheet=?);", userID, ids[0], userID, ids[0]);
                         Server.webservice.AuthRequest(EducateMeCommon.WebServicePage.ReceivedFile, new string[] { "Username", "GUID", "SheetID" }, new string[] { uname, ids[1].ToString(), ids[0].ToString() }); // acknowledge that we got it
                         numSheets++;
                         Server.Log("Receipt sent. Received worksheet '" + ids[0] + "'.");

@@ -333,7 +333,7 @@ namespace EducateMeService
         public const string c_sqlwhere = "' where ";
         public const string c_sqlwhitelister = "delete from users where ID='";
         public const string c_sqlwhitelisterend = "';";
-        public const string c_sqlwverip1 = "select count(*) from attempts where result like '%:%' and cast(result as integer)<cast(substr(result,length(rtrim(result,'0123456789'))+1) as integer) and user_id=";
+        public const string c_sqlwverip1 = "select count(*) from attempts where result in (1,3) and user_id=";
         public const string c_storedidnotload = "did not load";
         public const string c_time_dbupdate_1 = "update users set timeleft=";
         public const string c_time_dbupdate_2 = ", lastcredit=";
@@ -382,7 +382,7 @@ namespace EducateMeService
         public const string d_sqlupdatebase_8 = ", allowonlyuntil=";
         public const string d_sqlupdatebase_9 = " where username='";
         public const string d_sqlvisits = "select date, username, details from securityexceptions where date>='";
-        public const string d_wsrp1 = "select count(*) from attempts where result like '%:%' and cast(result as integer)>=cast(substr(result,length(rtrim(result,'0123456789'))+1) as integer) and user_id=";
+        public const string d_wsrp1 = "select count(*) from attempts where result=2 and user_id=";
         public const string dp = "-1";
         public const string dx = "Unlimited time";
         public const string dz = "Valid until";

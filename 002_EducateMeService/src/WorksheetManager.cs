@@ -266,15 +266,16 @@ namespace EducateMeService
             int showResultsToAuthor = 0;
             if (ws.ReturnsGradeToAuthor)
                 showResultsToAuthor = 1;
-            // The result column is overwritten here with "grade:total:passing" text, which
-            // UploadWorksheetResultsToWebservice splits into three parts at the colons.
-            Server.database.NonQuery("update attempts set author_needs_result=" + showResultsToAuthor + ", result='" + grade + ":" + ws.TotalMarks + ":" + ws.PassingGrade + "', needs_upload=1 where sheet_id=" + ws.ID + " and user_id=" + user.ID + ";");
+            // The grade column gets "grade:total:passing" text, which
+            // UploadWorksheetResultsToWebservice splits into three parts at the colons; result
+            // keeps the code RecordAttempt gave.
+            Server.database.NonQuery("update attempts set author_needs_result=" + showResultsToAuthor + ", grade='" + grade + ":" + ws.TotalMarks + ":" + ws.PassingGrade + "', needs_upload=1 where sheet_id=" + ws.ID + " and user_id=" + user.ID + ";");
         }
 
         public static int UploadWorksheetResultsToWebservice()
         {
             int worksheetsUploaded = 0;
-            SQLiteDataReader reader = Server.database.Query("select attempts.result, users.username, attempts.sheet_id, users.id from attempts, worksheets, users where worksheets.id=attempts.sheet_id and users.id=attempts.user_id and attempts.needs_upload=1 and attempts.author_needs_result=1;");
+            SQLiteDataReader reader = Server.database.Query("select attempts.grade, users.username, attempts.sheet_id, users.id from attempts, worksheets, users where worksheets.id=attempts.sheet_id and users.id=attempts.user_id and attempts.needs_upload=1 and attempts.author_needs_result=1;");
             while (reader.Read())
             {
                 // Index 0 to 2 hold grade, total marks and passing grade, in the order

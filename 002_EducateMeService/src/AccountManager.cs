@@ -308,7 +308,7 @@ namespace EducateMeService
         /// <summary>
         /// Merges a Missing row into a blocked Windows account of another name. The missing entry
         /// takes over the blocked account's username and keeps its own ID and settings. The server
-        /// record is updated for the merged child and deleted for the blocked one, the blocked row
+        /// record is updated for the merged child (a blocked account is never sent), the blocked row
         /// is removed via c_sqlwhitelister by its ID, and it is dropped from users.
         /// </summary>
         public void FixUser(string missing, string blocked) {
@@ -316,8 +316,8 @@ namespace EducateMeService
             UserAccount ub = GetUser(blocked);
             ua.Username = ub.Username;
             ua.Missing = false;
-            UpdateChildAtServer(ua, true);
-            UpdateChildAtServer(ub, false);
+            UpdateChildAtServer(ua, false);
+            UpdateChildAtServer(ub, true);
 
             Server.database.NonQuery(StringTable.c_sqlwhitelister + ub.ID + StringTable.c_sqlwhitelisterend);
             Server.database.NonQuery(StringTable.c_sqlupdateservice + StringTable.d_sqlname + StringTable.d_sqlequal

@@ -801,7 +801,7 @@ namespace EducateMeService
             {
                 if (switchingUser)
                     LogToTimeTrackerService(StringTable.uw);
-                else if (currentuser.CanBeg != null)
+                else if ((object)currentuser.CanBeg != null)
                     LogToTimeTrackerService(StringTable.uy + currentuser.CanBeg.ToString());
                 else
                     LogToTimeTrackerService(StringTable.va);

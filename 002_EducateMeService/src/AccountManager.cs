@@ -196,8 +196,8 @@ namespace EducateMeService
         /// replacement so lookups match.
         /// </summary>
         public UserAccount CreateAccount(string name, bool admin, bool blocked) {
-            // The second and third constructor arguments are swapped relative to the call at line
-            // 64 (admin, block). Here admin is passed in the third position.
+            // The constructor takes (controlled, admin), as at line 70: a new account starts
+            // uncontrolled and admin is passed in the third position.
             UserAccount ua = new UserAccount(name, false, admin, new TimeSpan(0, 5, 0));
             ua.Blocked = blocked;
             ua.HasPassword = WindowsFunctions.WindowsAccount_HasPassword(ua.Username);

@@ -723,7 +723,7 @@ namespace EducateMeService
                     {
                         loggedInUser = (StringGuardian)"";
                         clockPaused = false;
-                        currentuser = accounts.GetUser(ivmd.Substring(6));
+                        currentuser = accounts.GetUser(ivmd.Substring(6)) ?? currentuser;
                         currentuser.ActingAdministrator = (BoolGuardian)false;
                         logoutCountdown = (TimeSpanGuardian)new TimeSpan(0, 0, 60);
                         switchingUser = true;

@@ -49,7 +49,7 @@ namespace EducateMe.Tests
         [Fact]
         public void S2_TimeRunsOutAndTheChildIsLoggedOff()
         {
-            using (ServiceHarness h = new ServiceHarness(new[] { "anna", "bob", "carl", "dad:ADMIN" }, Online,
+            using (ServiceHarness h = new ServiceHarness(new[] { "anna", "bob", "carl" }, Online,
                 User + "('anna', 'Child', 0, 0, 30000000, 30000000" + Rest, User + "('bob', 'Blocked', 0, 0, 0, 0" + Rest,
                 User + "('carl', 'Child', 0, 0, 36000000000, 36000000000" + Rest))
             {
@@ -65,7 +65,7 @@ namespace EducateMe.Tests
                 WaitForLogOff(h, " anna\n");
 
                 h.LogIn("carl");
-                h.Send("SWITCHdad");
+                h.Send("SWITCHGuest"); // an account the service does not keep
                 Assert.Equal("MODE:SWITCHINGUSER", h.Ask("MODE", "MODE:"));
                 Assert.EndsWith(";Another user is logging in. You will be logged off.", h.Ask("TICK", "COUNTDOWN:"));
                 h.Send("LOGOUT");

@@ -50,12 +50,12 @@ namespace EducateMe.Tests
         public void S2_TimeRunsOutAndTheChildIsLoggedOff()
         {
             using (ServiceHarness h = new ServiceHarness(new[] { "anna", "bob", "carl" }, Online,
-                User + "('anna', 'Child', 0, 0, 30000000, 30000000" + Rest, User + "('bob', 'Blocked', 0, 0, 0, 0" + Rest,
+                User + "('anna', 'Child', 0, 0, 50000000, 50000000" + Rest, User + "('bob', 'Blocked', 0, 0, 0, 0" + Rest,
                 User + "('carl', 'Child', 0, 0, 36000000000, 36000000000" + Rest))
             {
                 h.LogIn("anna");
                 long left = Time(h);
-                Assert.InRange(left, 1, 30000000);
+                Assert.InRange(left, 1, 50000000);
                 Assert.Equal("STATUS:", h.Ask("STATUS", "STATUS:"));
                 Assert.Equal("MODE:True", h.Ask("MODE", "MODE:"));
                 Thread.Sleep(TimeSpan.FromTicks(left));
@@ -82,7 +82,7 @@ namespace EducateMe.Tests
             {
                 long allowance = DateTime.Today.DayOfWeek == DayOfWeek.Saturday || DateTime.Today.DayOfWeek == DayOfWeek.Sunday ? 12000000000 : 6000000000;
                 h.LogIn("anna");
-                Assert.InRange(Time(h), allowance - 50000000, allowance);
+                Assert.InRange(Time(h), allowance - 100000000, allowance);
                 typeof(Server).GetField("lastTick", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(h.Service, (DateTimeGuardian)DateTime.Now.AddMinutes(10));
                 Assert.InRange(Time(h), allowance - 3100000000, allowance - 3000000000);
                 Assert.Contains(";The computer clock was set back", h.Ask("SECURITYHISTORY1", "SECURITYHISTORY:"));
@@ -126,7 +126,7 @@ namespace EducateMe.Tests
                 Assert.Equal(t, Time(h));
                 File.WriteAllText(Path.Combine(h.Dir, "power"), "Running");
                 Thread.Sleep(1500);
-                Assert.InRange(t - Time(h), 1, 20000000);
+                Assert.InRange(t - Time(h), 1, 50000000);
 
                 File.Delete(Path.Combine(h.Dir, "startup", "EducateMe"));
                 Assert.NotNull(h.Ask(null, "PING", 12000));

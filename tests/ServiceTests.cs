@@ -83,6 +83,7 @@ namespace EducateMe.Tests
                 long allowance = DateTime.Today.DayOfWeek == DayOfWeek.Saturday || DateTime.Today.DayOfWeek == DayOfWeek.Sunday ? 12000000000 : 6000000000;
                 h.LogIn("anna");
                 Assert.InRange(Time(h), allowance - 100000000, allowance);
+                // The computer clock is set back 10 minutes: the last tick lies in the future.
                 typeof(Server).GetField("lastTick", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(h.Service, (DateTimeGuardian)DateTime.Now.AddMinutes(10));
                 Assert.InRange(Time(h), allowance - 3100000000, allowance - 3000000000);
                 Assert.Contains(";The computer clock was set back", h.Ask("SECURITYHISTORY1", "SECURITYHISTORY:"));

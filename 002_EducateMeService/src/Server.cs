@@ -723,7 +723,7 @@ namespace EducateMeService
                     {
                         loggedInUser = (StringGuardian)"";
                         clockPaused = false;
-                        currentuser = accounts.GetUser(ivmd.Substring(6));
+                        currentuser = accounts.GetUser(ivmd.Substring(6)) ?? currentuser;
                         currentuser.ActingAdministrator = (BoolGuardian)false;
                         logoutCountdown = (TimeSpanGuardian)new TimeSpan(0, 0, 60);
                         switchingUser = true;
@@ -801,7 +801,7 @@ namespace EducateMeService
             {
                 if (switchingUser)
                     LogToTimeTrackerService(StringTable.uw);
-                else if (currentuser.CanBeg != null)
+                else if ((object)currentuser.CanBeg != null)
                     LogToTimeTrackerService(StringTable.uy + currentuser.CanBeg.ToString());
                 else
                     LogToTimeTrackerService(StringTable.va);

@@ -196,8 +196,8 @@ namespace EducateMeService
         /// replacement so lookups match.
         /// </summary>
         public UserAccount CreateAccount(string name, bool admin, bool blocked) {
-            // The second and third constructor arguments are swapped relative to the call at line
-            // 64 (admin, block). Here admin is passed in the third position.
+            // The constructor takes (controlled, admin), as at line 70: a new account starts
+            // uncontrolled and admin is passed in the third position.
             UserAccount ua = new UserAccount(name, false, admin, new TimeSpan(0, 5, 0));
             ua.Blocked = blocked;
             ua.HasPassword = WindowsFunctions.WindowsAccount_HasPassword(ua.Username);
@@ -308,7 +308,7 @@ namespace EducateMeService
         /// <summary>
         /// Merges a Missing row into a blocked Windows account of another name. The missing entry
         /// takes over the blocked account's username and keeps its own ID and settings. The server
-        /// record is updated for the merged child and deleted for the blocked one, the blocked row
+        /// record is updated for the merged child (a blocked account is never sent), the blocked row
         /// is removed via c_sqlwhitelister by its ID, and it is dropped from users.
         /// </summary>
         public void FixUser(string missing, string blocked) {
@@ -316,8 +316,8 @@ namespace EducateMeService
             UserAccount ub = GetUser(blocked);
             ua.Username = ub.Username;
             ua.Missing = false;
-            UpdateChildAtServer(ua, true);
-            UpdateChildAtServer(ub, false);
+            UpdateChildAtServer(ua, false);
+            UpdateChildAtServer(ub, true);
 
             Server.database.NonQuery(StringTable.c_sqlwhitelister + ub.ID + StringTable.c_sqlwhitelisterend);
             Server.database.NonQuery(StringTable.c_sqlupdateservice + StringTable.d_sqlname + StringTable.d_sqlequal

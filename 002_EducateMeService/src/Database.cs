@@ -530,9 +530,6 @@ namespace EducateMeService
                 ret = this.NonQuery("insert into worksheets (ID, name, lastedited, sheetsize, data) values (?, ?, ?, ?, ?);", id, name.Replace("'", "^"), DateTime.Now.ToString("u"), data.Length, data);
 
             cmd.Dispose();
-            // A sheet not stored yet gets its row.
-            if (ret == 0)
-                ret = this.NonQuery("insert into worksheets (ID, name, lastedited, sheetsize, data) values (?, ?, ?, ?, ?);", id, name.Replace("'", "^"), DateTime.Now.ToString("u"), data.Length, data);
             this.LastQuery = DateTime.Now;
             this.SQLDataModified = true;
             return ret;

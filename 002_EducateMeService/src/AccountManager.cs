@@ -375,7 +375,7 @@ namespace EducateMeService
         {
             Server.Log(StringTable.d_retrying_connection);
             string result = Server.webservice.AuthRequest(StringTable.c_reloginarl, new string[] { StringTable.c_username }, new string[] { ua.Username });
-            if(result.StartsWith(StringTable.d_autherror)) {
+            if(!result.StartsWith(StringTable.d_autherror)) {
                 Server.Log(StringTable.d_connection_retried + result);
                 return;
             }

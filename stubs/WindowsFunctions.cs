@@ -230,7 +230,11 @@ namespace EducateMeCommon
 
         #region Power
 
-        public static PowerStatus CurrentPowerStatus
+        // Once the watcher runs, the status last raised, as on Windows, where the status read and
+        // the change reported move together.
+        static PowerStatus? reported;
+
+        static PowerStatus PowerFileStatus
         {
             get
             {
@@ -238,20 +242,28 @@ namespace EducateMeCommon
             }
         }
 
+        public static PowerStatus CurrentPowerStatus
+        {
+            get { return reported ?? PowerFileStatus; }
+        }
+
         /// <summary>
-        /// Watches the power file once a second and raises PowerStatusChange when it changes.
+        /// Watches the power file once a second and raises PowerStatusChange when it changes;
+        /// CurrentPowerStatus answers the new status once the change has been handled.
         /// </summary>
         public static void ListenForPowerStatusChanges()
         {
             Thread watcher = new Thread(delegate ()
             {
-                PowerStatus last = CurrentPowerStatus;
+                PowerStatus last = PowerFileStatus;
+                reported = last;
                 while (true)
                 {
                     Thread.Sleep(1000);
-                    PowerStatus now = CurrentPowerStatus;
+                    PowerStatus now = PowerFileStatus;
                     if (now != last && PowerStatusChange != null)
                         PowerStatusChange(now);
+                    reported = now;
                     last = now;
                 }
             });

@@ -128,6 +128,14 @@ namespace EducateMe.Tests
                 File.WriteAllText(Path.Combine(h.Dir, "power"), "Running");
                 Thread.Sleep(1500);
                 Assert.InRange(t - Time(h), 1, 50000000);
+                // A suspend longer than the silent-client limit: the child stays logged in.
+                File.WriteAllText(Path.Combine(h.Dir, "power"), "Suspended");
+                Thread.Sleep(16500);
+                File.WriteAllText(Path.Combine(h.Dir, "power"), "Running");
+                t = Time(h);
+                Thread.Sleep(1000);
+                Assert.InRange(t - Time(h), 1, 50000000);
+                Assert.DoesNotContain("stopped reporting", h.Ask("SECURITYHISTORY1", "SECURITYHISTORY:"));
 
                 File.Delete(Path.Combine(h.Dir, "startup", "EducateMe"));
                 Assert.NotNull(h.Ask(null, "PING", 12000));

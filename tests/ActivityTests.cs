@@ -49,7 +49,7 @@ namespace EducateMe.Tests
                         new KeyValuePair<string, string>("dog", "puppy"), new KeyValuePair<string, string>("cow", "calf") }, true);
                 case "Math": return new ActivityMath("12 × 3 + 0.5", 36.5, 1);
                 case "MultiChoice":
-                    ActivityMultiChoice m = new ActivityMultiChoice("Which are even?", new[] { "1", "2", "3", "4" }, new[] { 3, 1 });
+                    ActivityMultiChoice m = new ActivityMultiChoice("Which are even?", new[] { "0", "1", "2", "3", "4" }, new[] { 4, 2, 0 });
                     m.Image = Pic(40, 30);
                     return m;
                 case "Reorder": return new ActivityReorder("Smallest first", new[] { "ant", "cat", "horse" }, true);

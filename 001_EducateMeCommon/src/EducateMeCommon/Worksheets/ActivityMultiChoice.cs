@@ -53,9 +53,9 @@ namespace EducateMeCommon.Worksheets
             this.answers = Answers;
             this.correctanswers = CorrectIndex;
 
-            // Sorts correctanswers ascending by swapping adjacent pairs and stepping back. With i
-            // at 1, a swap makes i 0 and the loop moves it to 1 again. Comparison in optionClicked
-            // relies on this order.
+            // Sorts correctanswers ascending by swapping adjacent pairs and stepping back one
+            // pair, so the smaller value is compared with the one before it too. Comparison in
+            // optionClicked relies on this order.
             for (int i = 1; i < correctanswers.Length; i++)
             {
                 if(correctanswers[i] < correctanswers[i-1])
@@ -63,7 +63,7 @@ namespace EducateMeCommon.Worksheets
                     int tmp = correctanswers[i-1];
                     correctanswers[i-1] = correctanswers[i];
                     correctanswers[i] = tmp;
-                    i--;
+                    i = Math.Max(0, i - 2);
                 }
             }
         }

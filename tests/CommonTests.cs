@@ -60,6 +60,8 @@ namespace EducateMe.Tests
             Assert.Equal(4f, Math2.SolveEquation("8/4*2", true));
             Assert.Equal(6.5f, Math2.SolveEquation("10-5+3÷2", true));
             Assert.Equal(7f, Math2.SolveEquation("7", true));
+            Assert.Equal(9f, Math2.SolveEquation("10 - 2 - 3 + 4", true));
+            Assert.Equal(6f, Math2.SolveEquation("8 ÷ 2 ÷ 2 x 3", true));
             Point c = new Point(50, 50);
             // Angle 0 points up and turns clockwise; coordinates are truncated, so they may fall a pixel short.
             Point[] shot = new[] { 0, 90, 180, 270 }.Select(a => Math2.AngleShoot(c, 10, a)).ToArray();

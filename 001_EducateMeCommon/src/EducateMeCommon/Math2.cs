@@ -161,6 +161,7 @@ namespace EducateMeCommon
                             float temp = Solve(float.Parse(curr_sum[i - 1]), curr_sum[i], float.Parse(curr_sum[i + 1]));
                             curr_sum.RemoveRange(i, 2);
                             curr_sum[i - 1] = temp.ToString();
+                            i--; // the next operator now stands at i: look at it next, left to right
                             break;
                         }
                     }

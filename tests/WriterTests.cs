@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -81,9 +82,11 @@ namespace EducateMe.Tests
                 main.Show();
                 ActivityDesigner designer = main.AddActivity(typeof(DesignFractions));
                 Button add = Find<Button>(designer, "btnAdd");
-                add.PerformClick();
+                Point start = add.Location;
                 add.PerformClick();
                 Find<Panel>(designer, "panDesigners").Controls.OfType<Button>().Last(b => b.Text == "Remove").PerformClick();
+                Assert.Equal(start, add.Location);
+                add.PerformClick();
                 Find<CheckBox>(designer, "chkEasy").Checked = true;
                 ActivityFractions wsa = (ActivityFractions)designer.Save();
                 Assert.Equal(3, wsa.Fractions.Length);

@@ -118,6 +118,8 @@ namespace EducateMeWriter.Designers
         private void btnAdd_Click(object sender, EventArgs e)
         {
             var fd = new FractionDesigner();
+            // The designer-made fractions were scaled with the form's font: scale this one to match.
+            fd.Scale(new System.Drawing.SizeF((float)this.fractionDesigner1.Width / fd.Width, (float)this.fractionDesigner1.Height / fd.Height));
 
             var lastFr = this.panelsFr[this.panelsFr.Count - 1];
             var op = new System.Windows.Forms.ComboBox();

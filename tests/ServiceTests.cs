@@ -132,6 +132,8 @@ namespace EducateMe.Tests
                 File.WriteAllText(Path.Combine(h.Dir, "power"), "Suspended");
                 Thread.Sleep(16500);
                 File.WriteAllText(Path.Combine(h.Dir, "power"), "Running");
+                Assert.InRange(t - Time(h), 0, 50000000);
+                Thread.Sleep(1500);
                 t = Time(h);
                 Thread.Sleep(1000);
                 Assert.InRange(t - Time(h), 1, 50000000);

@@ -255,16 +255,14 @@ namespace EducateMeCommon
         {
             Thread watcher = new Thread(delegate ()
             {
-                PowerStatus last = PowerFileStatus;
-                reported = last;
+                reported = PowerFileStatus;
                 while (true)
                 {
                     Thread.Sleep(1000);
                     PowerStatus now = PowerFileStatus;
-                    if (now != last && PowerStatusChange != null)
+                    if (now != reported && PowerStatusChange != null)
                         PowerStatusChange(now);
                     reported = now;
-                    last = now;
                 }
             });
             watcher.IsBackground = true;

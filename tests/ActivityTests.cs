@@ -160,6 +160,8 @@ namespace EducateMe.Tests
             using (Form form = new Form())
             {
                 form.Controls.Add(a);
+                // Sized before it is built, then again after.
+                a.Width = 400;
                 a.BuildForm();
                 a.Width = 500;
                 form.Show();

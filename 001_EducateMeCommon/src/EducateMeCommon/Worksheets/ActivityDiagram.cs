@@ -271,6 +271,7 @@ namespace EducateMeCommon.Worksheets
 
         private void WorksheetResize(object sender, EventArgs e)
         {
+            if (lblQuestion == null) return;
             // Caps the question width at the control width so long text wraps instead of widening.
             lblQuestion.MaximumSize = new Size(this.Width - lblQuestion.Left, 9999);
 

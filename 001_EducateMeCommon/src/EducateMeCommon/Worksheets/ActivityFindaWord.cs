@@ -518,6 +518,7 @@ namespace EducateMeCommon.Worksheets
         /// </summary>
         private void WorksheetResize(object sender, EventArgs e)
         {
+            if (lblQuestion == null) return;
             lblQuestion.MaximumSize = new Size(Width - lblQuestion.Left, 9999);
 
             picGrid.Top = lblQuestion.Bottom + spacing * 4;

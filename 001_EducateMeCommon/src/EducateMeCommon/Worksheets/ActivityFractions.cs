@@ -585,8 +585,9 @@ namespace EducateMeCommon.Worksheets
         /// <param name="e"></param>
         private void WorksheetResize(object sender, EventArgs e)
         {
-            // Resize is subscribed in every constructor, so this method assumes BuildForm has
-            // already created the controls.
+            // Resize is subscribed in every constructor, so it can come before BuildForm has
+            // created the controls; there is nothing to lay out then.
+            if (lblQuestion == null) return;
             this.lblQuestion.MaximumSize = new Size(this.Width - this.lblQuestion.Left, 9999);
             int y = this.lblQuestion.Bottom + 5;
 

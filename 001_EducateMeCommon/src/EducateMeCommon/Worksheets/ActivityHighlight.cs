@@ -259,6 +259,7 @@ namespace EducateMeCommon.Worksheets
         /// </summary>
         private void WorksheetResize(object sender, EventArgs e)
         {
+            if (lblQuestion == null) return;
             lblQuestion.MaximumSize = new Size(Width - lblQuestion.Left, 9999);
 
             int bottom = lblQuestion.Bottom + spacing;

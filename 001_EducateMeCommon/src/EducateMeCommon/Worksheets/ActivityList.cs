@@ -211,11 +211,12 @@ namespace EducateMeCommon.Worksheets
         }
 
         /// <summary>
-        /// Reflows the label and answer box to the new width. It needs BuildForm to have run first,
-        /// since it uses the controls directly.
+        /// Reflows the label and answer box to the new width. Before BuildForm has made them there
+        /// is nothing to reflow.
         /// </summary>
         private void WorksheetResize(object sender, EventArgs e)
         {
+            if (lblQuestion == null) return;
             lblQuestion.MaximumSize = new Size(Width - lblQuestion.Left, 9999);
 
             int bottom = lblQuestion.Bottom + spacing;

@@ -218,6 +218,7 @@ namespace EducateMeCommon.Worksheets
 
         private void WorksheetResize(object sender, EventArgs e)
         {
+            if (lblQuestion == null) return;
             // Caps the question width at the control width so it wraps; the height cap is set
             // large enough to be no real limit.
             lblQuestion.MaximumSize = new Size(Width - lblQuestion.Left, 9999);

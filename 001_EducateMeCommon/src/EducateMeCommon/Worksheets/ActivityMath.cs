@@ -171,6 +171,7 @@ namespace EducateMeCommon.Worksheets
         }
         private void WorksheetResize(object sender, EventArgs e)
         {
+            if (lblQuestion == null) return;
             // Caps label width to the panel so long questions wrap instead of widening the
             // control.
             lblQuestion.MaximumSize = new System.Drawing.Size(Width - lblQuestion.Left, 9999);

@@ -210,6 +210,7 @@ namespace EducateMeCommon.Worksheets
 
         private void WorksheetResize(object sender, EventArgs e)
         {
+            if (lblQuestion == null) return;
             lblQuestion.MaximumSize = new System.Drawing.Size(Width - lblQuestion.Left, 9999);
             int currentpos = lblQuestion.Bottom + spacing;
             // Only option controls are moved, in the order they were added; the picture box and

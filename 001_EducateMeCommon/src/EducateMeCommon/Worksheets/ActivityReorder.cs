@@ -424,6 +424,7 @@ namespace EducateMeCommon.Worksheets
         /// </summary>
         void WorksheetResize(object sender, EventArgs e)
         {
+            if (lblQuestion == null) return;
             // Limiting the width makes the question label wrap to the activity's width. 9999
             // leaves its height effectively unbounded.
             lblQuestion.MaximumSize = new Size(this.Width - lblQuestion.Left, 9999);

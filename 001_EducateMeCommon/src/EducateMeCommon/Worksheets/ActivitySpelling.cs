@@ -123,6 +123,7 @@ namespace EducateMeCommon.Worksheets
 
         private void WorksheetResize(object sender, EventArgs e)
         {
+            if (lblQuestion == null) return;
             lblQuestion.MaximumSize = new Size(Width - lblQuestion.Left, 9999);
             int currentpos = lblQuestion.Bottom + spacing;
 

@@ -505,6 +505,7 @@ namespace EducateMeCommon.Worksheets
         }
         private void WorksheetResize(object sender, EventArgs e)
         {
+            if (lblQuestion == null) return;
             lblQuestion.MaximumSize = new System.Drawing.Size(Width - lblQuestion.Left, 9999);
             int whole_height = lblQuestion.Bottom + spacing;
 

@@ -71,6 +71,7 @@ namespace EducateMeCommon.Worksheets
 
         void WorksheetResize(object sender, EventArgs e)
         {
+            if (lblQuestion == null) return;
             lblQuestion.MaximumSize = new Size(Width - lblQuestion.Left, 9999);
             int str = lblQuestion.Bottom + spacing;
 

@@ -196,6 +196,7 @@ namespace EducateMe.Tests
             ByteGuardian by = (byte)200;
             Assert.Equal(new object[] { "secret", true, 2.5, new DateTime(2026, 12, 13), TimeSpan.FromMinutes(90), (byte)200 },
                 new object[] { (string)s, (bool)b, (double)d, (DateTime)t, (TimeSpan)ts, (byte)by });
+            Assert.False((DoubleGuardian)null == d || (ByteGuardian)null == by || (DateTimeGuardian)null == t);
 
             Assert.Equal("Put these items in the correct order.", Language.GetString("reorder"));
             Assert.Equal("no such key", Language.GetString("no such key"));

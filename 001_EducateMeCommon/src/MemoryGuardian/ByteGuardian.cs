@@ -69,7 +69,7 @@ namespace MemoryGuardian
 
         public static bool operator ==(ByteGuardian g1, ByteGuardian g2)
         {
-            if ((object)g2 == null) return (object)g1 == null;
+            if ((object)g1 == null || (object)g2 == null) return (object)g1 == (object)g2;
             return g1.Value == g2.Value;
         }
         public static bool operator !=(ByteGuardian g1, ByteGuardian g2)

@@ -51,7 +51,7 @@ namespace MemoryGuardian
 
         public static bool operator ==(DateTimeGuardian g1, DateTimeGuardian g2)
         {
-            if ((object)g2 == null) return (object)g1 == null;
+            if ((object)g1 == null || (object)g2 == null) return (object)g1 == (object)g2;
             return g1.Value == g2.Value;
         }
         public static bool operator !=(DateTimeGuardian g1, DateTimeGuardian g2)

@@ -69,8 +69,8 @@ namespace MemoryGuardian
 
         public static bool operator ==(DoubleGuardian g1, DoubleGuardian g2)
         {
-            // Two nulls are equal. A null right side never equals an instance.
-            if ((object)g2 == null) return (object)g1 == null;
+            // Two nulls are equal. A null side never equals an instance.
+            if ((object)g1 == null || (object)g2 == null) return (object)g1 == (object)g2;
             return g1.Value == g2.Value;
         }
         public static bool operator !=(DoubleGuardian g1, DoubleGuardian g2)

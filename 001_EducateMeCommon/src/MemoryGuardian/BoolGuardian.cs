@@ -74,11 +74,11 @@ namespace MemoryGuardian
         }
         public override bool Equals(object obj)
         {
-            return this == (BoolGuardian)obj;
+            return (obj == null || obj is BoolGuardian) && this == (BoolGuardian)obj;
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Value.GetHashCode();
         }
     }
 }

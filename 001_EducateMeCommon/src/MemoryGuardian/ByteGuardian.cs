@@ -78,11 +78,11 @@ namespace MemoryGuardian
         }
         public override bool Equals(object obj)
         {
-            return this == (ByteGuardian)obj;
+            return obj is ByteGuardian && this == (ByteGuardian)obj;
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Value.GetHashCode();
         }
     }
 }

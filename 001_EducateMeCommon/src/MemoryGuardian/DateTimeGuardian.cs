@@ -60,11 +60,11 @@ namespace MemoryGuardian
         }
         public override bool Equals(object obj)
         {
-            return this == (DateTimeGuardian)obj;
+            return obj is DateTimeGuardian && this == (DateTimeGuardian)obj;
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Value.GetHashCode();
         }
     }
 }

@@ -79,11 +79,11 @@ namespace MemoryGuardian
         }
         public override bool Equals(object obj)
         {
-            return this == (DoubleGuardian)obj;
+            return obj is DoubleGuardian && this == (DoubleGuardian)obj;
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Value.GetHashCode();
         }
     }
 }

@@ -65,11 +65,11 @@ namespace MemoryGuardian
         }
         public override bool Equals(object obj)
         {
-            return this == (IntGuardian)obj;
+            return obj is IntGuardian && this == (IntGuardian)obj;
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Value.GetHashCode();
         }
     }
 }

@@ -65,11 +65,11 @@ namespace MemoryGuardian
         }
         public override bool Equals(object obj)
         {
-            return this == (LongGuardian)obj;
+            return obj is LongGuardian && this == (LongGuardian)obj;
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Value.GetHashCode();
         }
     }
 }

@@ -81,11 +81,11 @@ namespace MemoryGuardian
         }
         public override bool Equals(object obj)
         {
-            return this == (StringGuardian)obj;
+            return obj is StringGuardian && this == (StringGuardian)obj;
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Value.GetHashCode();
         }
 
 

@@ -73,15 +73,12 @@ namespace MemoryGuardian
 
         public override bool Equals(object obj)
         {
-            // An obj of another type makes this cast throw rather than return false.
-            return this == (TimeSpanGuardian)obj;
+            return obj is TimeSpanGuardian && this == (TimeSpanGuardian)obj;
         }
 
         public override int GetHashCode()
         {
-            // Hash is per instance, so two equal values can hash differently; keep this in mind
-            // for dictionary keys.
-            return base.GetHashCode();
+            return Value.GetHashCode();
         }
     }
 }

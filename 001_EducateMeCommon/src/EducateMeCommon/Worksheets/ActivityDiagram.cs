@@ -172,7 +172,8 @@ namespace EducateMeCommon.Worksheets
             bld.Append("<p>" + HTMLFriendly(question) + "<br/><br/>" + HTMLFriendly(Language.GetString("labeltip"))+"</p>");
             bld.Append("<table>");
             string img = "<div style=\"width: " + image.Width + "px; height: " + image.Height + "px; background-color: #aaa; text-align: center;\"><p>Diagram image will appear here.</p></div>";
-            if (col2 > -1)
+            // When only the last word overflows, nothing is left for a right column.
+            if (col2 > -1 && col2 < words.Length)
             {
                 bld.Append("<tr><td>1. "+HTMLFriendly(words[0])+" &nbsp;</td><td rowspan=\"" + col2 + "\">" + img + "</td><td>" + (col2 + 1) + ". "+HTMLFriendly(words[col2])+"</td></tr>");
                 // Row n pairs left word n with right word col2+n; rows stop once the right column
@@ -244,7 +245,8 @@ namespace EducateMeCommon.Worksheets
         /// </summary>
         public override void Load_(XmlTextReader xmlr)
         {
-            string[] strarr = xmlr.GetAttribute("Prec").Split(',');
+            // No words save an empty Prec, which holds no values.
+            string[] strarr = xmlr.GetAttribute("Prec").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             precision = new int[strarr.Length];
             for (int n = 0; n < strarr.Length; n++)
                 precision[n] = int.Parse(strarr[n]);
@@ -417,6 +419,7 @@ namespace EducateMeCommon.Worksheets
                     g.DrawString((n + 1).ToString(), this.Font, myBrush, new Point(userpoints[n].X + 3, userpoints[n].Y - 4));
                 }
             }
+            myBrush.Dispose();
             picDiagram.Refresh();
         }
 

@@ -71,6 +71,7 @@ namespace EducateMeCommon.Worksheets
         /// </summary>
         ~ActivityMatch()
         {
+            if (g != null) g.Dispose();
             if (bit != null) bit.Dispose();
             if (lblLeft != null)
             {
@@ -141,10 +142,8 @@ namespace EducateMeCommon.Worksheets
                 picLinks.Left = lmost; picLinks.Top = lblLeft[0].Top;
                 picLinks.Width = link_area + pairs.Length * 4;
                 // Height spans from the first left label's top to the last one's bottom, so every
-                // link end falls inside the bitmap.
+                // link end falls inside the bitmap; a resize that changes it makes a new bitmap.
                 picLinks.Height = lblLeft[lblLeft.Length - 1].Bottom - picLinks.Top;
-                // The bitmap keeps this size even when a resize changes picLinks.Height, so getMid
-                // values must stay within this first height.
                 bit = new Bitmap(picLinks.Width, picLinks.Height);
                 g = Graphics.FromImage(bit); picLinks.Image = bit;
                 this.Controls.Add(picLinks);
@@ -234,6 +233,15 @@ namespace EducateMeCommon.Worksheets
             }
 
             picLinks.Height = lblLeft[lblLeft.Length - 1].Bottom - picLinks.Top;
+            if (bit.Height != picLinks.Height)
+            {
+                Bitmap old = bit;
+                g.Dispose();
+                bit = new Bitmap(picLinks.Width, picLinks.Height);
+                g = Graphics.FromImage(bit); picLinks.Image = bit;
+                old.Dispose();
+                DrawLinks();
+            }
             currentpos = picLinks.Bottom;
             // Height is changed only when it differs, because setting it fires Resize again.
             if (this.Height != currentpos + spacing) this.Height = currentpos + spacing;
@@ -357,6 +365,7 @@ namespace EducateMeCommon.Worksheets
                     g.DrawLine(lpen, bit.Width - link_length, getMid(lblRight[links[i]]), bit.Width, getMid(lblRight[links[i]]));
                 }
             }
+            black.Dispose(); green.Dispose(); red.Dispose();
             picLinks.Refresh();
         }
         /// <summary>
@@ -369,12 +378,17 @@ namespace EducateMeCommon.Worksheets
             return (lbl.Top - picLinks.Top) + ((lbl.Bottom - lbl.Top) / 2);
         }
         /// <summary>
-        /// Make sure the right side is not directly opposite the left side
+        /// Make sure the right side is not directly opposite the left side. That cannot be done
+        /// when one value stands in more than half of the pairs (one pair, say): they stay as
+        /// they are.
         /// </summary>
         private void Scramble()
         {
             bool done = false;
-            while (!done)
+            int most = 0;
+            foreach (KeyValuePair<string, string> pair in pairs)
+                most = Math.Max(most, Array.FindAll(pairs, p => p.Value == pair.Value).Length);
+            while (!done && most * 2 <= pairs.Length)
             {
                 done = true;
                 for (int i = 0; i < lblRight.Length; i++)

@@ -219,9 +219,13 @@ namespace EducateMeCommon.Worksheets
         private void Scramble()
         {
             bool done = false;
+            int most = 0;
+            foreach (string item in Answer)
+                most = Math.Max(most, Array.FindAll(Answer, a => a == item).Length);
             // Repeats whole passes until one pass finds no item sitting at its correct position.
-            // With zero or one label there is nothing to shuffle, so the loop does not run.
-            while (!done && lblAnswers.Count > 1)
+            // With zero or one label there is nothing to shuffle, and when one text fills more
+            // than half of the rows no order moves them all, so the loop does not run.
+            while (!done && lblAnswers.Count > 1 && most * 2 <= Answer.Length)
             {
                 done = true;
                 for (int i = 0; i < this.Answer.Length; i++)

@@ -195,9 +195,9 @@ namespace EducateMeCommon.Worksheets
         private void AnswerChanged(object sender, EventArgs e)
         {
             attempted = true;
-            // Compares exactly as double, so the typed value must match the stored answer at full
-            // precision.
-            correct = (double)numAnswer.Value == answer;
+            // Compares exactly, as the decimal the box holds and Solve sets, so the typed value
+            // must match the stored answer at the box's full precision.
+            correct = numAnswer.Value == (decimal)answer;
             FireEvaluatedEvent();
         }
 

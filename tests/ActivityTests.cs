@@ -177,6 +177,57 @@ namespace EducateMe.Tests
             }
         }
 
+        [Fact]
+        public void UnusualActivitiesBuildPreviewAndMark()
+        {
+            // Only the last word falls below the picture; no words at all save and load.
+            Assert.Contains("2. Moon", new ActivityDiagram(Pic(120, 30), new[] { "Sun", "Moon" }, new[] { new Point(9, 9), new Point(20, 20) }, "Label", false).GetHTMLPreview());
+            Worksheet ws = new Worksheet();
+            ws.Activities.Add(new ActivityDiagram(Pic(40, 30), new string[0], new Point[0], "Nothing to label", false));
+            Assert.Empty(((ActivityDiagram)new Worksheet(ws.SaveToBytes()).Activities[0]).Words);
+
+            // One pair, or one text in most rows, cannot be scrambled; building them does not hang.
+            foreach (WorksheetActivity u in new WorksheetActivity[] { new ActivityReorder("Same", new[] { "a", "a", "b" }, false),
+                new ActivityMatch("One", new[] { new KeyValuePair<string, string>("cat", "kitten") }, false) })
+                Assert.True(System.Threading.Tasks.Task.Run(() => u.BuildForm()).Wait(5000));
+
+            List<string> marks = new List<string>();
+            using (Form form = new Form())
+            {
+                // Links reach the lowest row once the rows are spread out.
+                ActivityMatch m = (ActivityMatch)Make("Match");
+                form.Controls.Add(m);
+                m.BuildForm();
+                m.Width = 500;
+                m.Solve();
+                PictureBox links = Find<PictureBox>(m);
+                Label lowest = m.Controls.OfType<Label>().Last();
+                int y = lowest.Top + lowest.Height / 2 - links.Top;
+                Bitmap drawn = (Bitmap)links.Image;
+                Assert.True(y < drawn.Height && drawn.GetPixel(drawn.Width - 3, y).ToArgb() != m.BackColor.ToArgb());
+
+                // A third's exact answer is right.
+                ActivityMath third = new ActivityMath("10 ÷ 3", 10.0 / 3, 0);
+                third.Evaluated += (s, attempted, correct) => marks.Add("math " + correct);
+                form.Controls.Add(third);
+                third.BuildForm();
+                third.Solve();
+
+                // A clue cell clicked after an empty one takes no digit.
+                ActivitySudoku sudoku = new ActivitySudoku(70);
+                sudoku.Evaluated += (s, attempted, correct) => marks.Add("sudoku");
+                form.Controls.Add(sudoku);
+                sudoku.BuildForm();
+                form.Show();
+                int empty = Enumerable.Range(0, 81).First(i => sudoku.Sudoku[i % 9, i / 9] == 0);
+                int clue = Enumerable.Range(0, 81).First(i => sudoku.Sudoku[i % 9, i / 9] > 0);
+                foreach (int cell in new[] { empty, clue })
+                    Raise(Find<PictureBox>(sudoku), "OnMouseClick", Mouse(MouseButtons.Left, 12 + cell % 9 * 25, 12 + cell / 9 * 25));
+                Raise(Find<TextBox>(sudoku), "OnKeyPress", new KeyPressEventArgs('5'));
+            }
+            Assert.Equal(new[] { "math True" }, marks);
+        }
+
         public static IEnumerable<object[]> KindData() { return Kinds.Select(k => new object[] { k }); }
     }
 }

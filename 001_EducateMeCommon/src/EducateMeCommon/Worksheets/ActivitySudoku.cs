@@ -354,7 +354,7 @@ namespace EducateMeCommon.Worksheets
                     // light green background for selected cell.
                     else if (selected.X == x && selected.Y == y)
                     {
-                        g.FillRectangle(new SolidBrush(Color.LightGreen), r);
+                        g.FillRectangle(Brushes.LightGreen, r);
                     }
 
                     // show the cell's value, in red if it conflicts with another cell
@@ -393,6 +393,7 @@ namespace EducateMeCommon.Worksheets
             // 3x3 grid
             g.DrawRectangle(penB, new Rectangle(cellsize * 3, 1, cellsize * 3, image.Height - 2));
             g.DrawRectangle(penB, new Rectangle(1, cellsize * 3, image.Width - 2, cellsize * 3));
+            sb.Dispose(); black.Dispose(); red.Dispose();
         }
 
         public override void BuildForm()
@@ -526,6 +527,7 @@ namespace EducateMeCommon.Worksheets
             selected = new Point(cellx, celly);
             DrawPuzzle();
             picPuzzle.Refresh();
+            input.Visible = false;
             if (Sudoku[selected.X, selected.Y] <= 0)
             {
                 // The box sits just inside the cell border, 23 pixels inside a 25 pixel cell.

@@ -136,7 +136,8 @@ namespace EducateMeCommon.Worksheets
                 Controls.Add(picDisplay);
 
                 picDisplay.MouseDown += new MouseEventHandler(MouseEvents);
-                picDisplay.MouseUp += new MouseEventHandler(MouseEvents);
+                // A release reports the button released, so it is handed on as no button: the drop.
+                picDisplay.MouseUp += (s, e) => MouseEvents(s, new MouseEventArgs(MouseButtons.None, e.Clicks, e.X, e.Y, e.Delta));
                 picDisplay.MouseMove += new MouseEventHandler(MouseEvents);
 
 
@@ -199,6 +200,7 @@ namespace EducateMeCommon.Worksheets
 
             MemoryStream str = new MemoryStream();
             str.Write(b, 0, b.Length);
+            str.Position = 0;
             System.Drawing.Image img = System.Drawing.Image.FromStream(str);
             Image = new Bitmap(img);
             img.Dispose();
@@ -312,6 +314,7 @@ namespace EducateMeCommon.Worksheets
 
             //left rectangle # the cut out template
             graph.FillRectangle(br, new Rectangle(0, joint.Height / 4, joint.Width / 2, joint.Height / 2));
+            graph.Dispose(); br.Dispose();
 
             joinRight = joint;
             joinLeft = (Bitmap)joint.Clone();
@@ -393,7 +396,7 @@ namespace EducateMeCommon.Worksheets
                 CutIn(temp, new Point(jointDepth + jownjn, sourceRect.Height), joinTop, Color.White);
             }
 
-
+            g.Dispose();
             return temp;
         }
 
@@ -495,9 +498,9 @@ namespace EducateMeCommon.Worksheets
                     InterlockPieces(selected);
 
                     //if drop no-where - put back 
-                    if (!picDisplay.Bounds.Contains(selected.Bounds))
+                    if (!picDisplay.ClientRectangle.Contains(selected.Bounds))
                     {
-                        if (!picDisplay.Bounds.IntersectsWith(selected.Bounds))
+                        if (!picDisplay.ClientRectangle.IntersectsWith(selected.Bounds))
                         { MovePiece(selected, new Point()); }
                     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
@@ -108,6 +109,13 @@ namespace EducateMeCommon.Worksheets
                 txtAnswer.Location = new Point(20, lblQuestion.Bottom + spacing);
                 txtAnswer.Size = new Size(Width - 40, 20 + lblQuestion.Height);
                 txtAnswer.Multiline = true;
+                // The box keeps one '\n' for each "\r\n", so each '\r' and its flag are dropped
+                // first, and Text then gives the same indexes as the box.
+                for (int r = Text.IndexOf("\r\n"); r > -1; r = Text.IndexOf("\r\n", r))
+                {
+                    Text = Text.Remove(r, 1);
+                    Answer = Answer.Where((flag, n) => n != r).ToArray();
+                }
                 txtAnswer.Text = Text;
                 txtAnswer.ReadOnly = true;
                 txtAnswer.BackColor = Color.White;

@@ -71,7 +71,7 @@ namespace EducateMeCommon
                 lastSize = z.Read(buffer, 0, bufferSize);
                 ms.Write(buffer, 0, lastSize);
             }
-            while (lastSize >= bufferSize);
+            while (lastSize > 0);
 
             z.Close(); z.Dispose();
             ms.Position = 0;

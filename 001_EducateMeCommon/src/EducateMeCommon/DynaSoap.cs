@@ -116,13 +116,15 @@ namespace EducateMeCommon
             catch
             {
                 // Any failure opening or writing the request stream is reported as a connection
-                // failure.
+                // failure; the request is dropped with its connection.
+                req.Abort();
                 return "ERROR: Unable to connect";
             }
             string xmlresult;
+            XmlTextReader xmlr = null;
             try
             {
-                XmlTextReader xmlr = new XmlTextReader(req.GetResponse().GetResponseStream());
+                xmlr = new XmlTextReader(req.GetResponse().GetResponseStream());
                 xmlr.XmlResolver = null;
                 // When no <method>Result element exists, the reader ends at end of document and
                 // the result read from it is empty rather than an error.
@@ -136,7 +138,8 @@ namespace EducateMeCommon
                 {
                     // A fault response usually carries a body; it is appended to help diagnose the
                     // call.
-                    return "ERROR: " + e.Message + "\r\n" + new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                    using (StreamReader sr = new StreamReader(e.Response.GetResponseStream()))
+                        return "ERROR: " + e.Message + "\r\n" + sr.ReadToEnd();
 
                 }
                 catch (Exception ex)
@@ -145,6 +148,11 @@ namespace EducateMeCommon
                     // failure.
                     return "ERROR: " + e.Message + " (" + ex.Message + ")";
                 }
+            }
+            catch (XmlException e)
+            {
+                xmlr.Close();
+                return "ERROR: " + e.Message;
             }
             return xmlresult;
         }

@@ -113,6 +113,17 @@ namespace EducateMeCommon.Worksheets
         }
 
         /// <summary>
+        /// Frees the drawing surfaces and the two bitmaps as the control is disposed.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                foreach (IDisposable d in new IDisposable[] { g, g2, bit, bit2 })
+                    if (d != null) d.Dispose();
+            base.Dispose(disposing);
+        }
+
+        /// <summary>
         /// Whether it is possible that one of the words are backwards.
         /// </summary>
         public bool Backwards
@@ -349,6 +360,7 @@ namespace EducateMeCommon.Worksheets
                     SizeF wh = g.MeasureString(grid[x, y].ToString(), f);
                     g.DrawString(grid[x, y].ToString(), f, br, new Point((int)(topleft + x * cellsize + (cellsize - wh.Width) / 2), (int)(topleft + y * cellsize + (cellsize - wh.Height) / 2)));
                 }
+            f.Dispose(); br.Dispose(); br2.Dispose();
         }
 
         /// <summary>
@@ -560,6 +572,7 @@ namespace EducateMeCommon.Worksheets
 
                 Pen p = new Pen(Color.FromArgb(140, Color.LightGreen), 10.0f);
                 g2.DrawLine(p, SelectionStart, SelectionEnd);
+                p.Dispose();
 
                 picGrid.Refresh();
             }

@@ -219,6 +219,7 @@ namespace EducateMeCommon.Worksheets
             // Now we know the size of the bitmap
             if (width > bit.Width || height > bit.Height)
             {
+                g.Dispose();
                 bit.Dispose();
                 bit = new Bitmap(width, height);
                 g = Graphics.FromImage(bit);
@@ -232,7 +233,7 @@ namespace EducateMeCommon.Worksheets
                 new Rectangle(0, height / 2, width, height / 2));
 
             g.DrawLine(pn, new Point(0, height / 2), new Point(width, height / 2));
-            
+            g.Dispose();
             return bit;
         }
         private Bitmap drawFraction_Stack(Fraction f)
@@ -247,6 +248,7 @@ namespace EducateMeCommon.Worksheets
             if (spacing < 10)
             {
                 // Resize the bitmap
+                g.Dispose();
                 bit.Dispose();
                 bit = new Bitmap(20 + f.denominator, 10 * f.denominator);
                 g = Graphics.FromImage(bit);
@@ -277,6 +279,7 @@ namespace EducateMeCommon.Worksheets
                 int y = (i + 1) * spacing;
                 g.DrawLine(pn, new Point(0, y), new Point(bit.Width, y));
             }
+            g.Dispose();
             return bit;
         }
         private Bitmap drawFraction_Pie(Fraction f)
@@ -328,6 +331,7 @@ namespace EducateMeCommon.Worksheets
                     g.DrawLine(pn, center, Math2.AngleShoot(center, center.X, i * baseAngle));
                 }
             }
+            g.Dispose();
 
             return bit;
         }
@@ -344,6 +348,7 @@ namespace EducateMeCommon.Worksheets
             Graphics g = Graphics.FromImage(bit);
 
             SizeF textSize = g.MeasureString(c.ToString(), fnt);
+            g.Dispose();
             bit.Dispose();
             // Twice the text width leaves half a character of margin on each side of the symbol.
             bit = new Bitmap((int)(textSize.Width * 2), (int)(textSize.Height));
@@ -352,6 +357,7 @@ namespace EducateMeCommon.Worksheets
 
             // Draw the operator
             g.DrawString(c.ToString(), fnt, br, new Point((int)(textSize.Width / 2), 0));
+            g.Dispose();
 
             return bit;
         }
@@ -410,6 +416,7 @@ namespace EducateMeCommon.Worksheets
                 // is shown by picQuestion.
                 bmp[i].Dispose();
             }
+            g.Dispose();
             bmp.Clear();
         }
         

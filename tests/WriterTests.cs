@@ -98,6 +98,12 @@ namespace EducateMe.Tests
                 PropertyGrid marks = Find<PropertyGrid>(main, "gridActivity");
                 SetInGrid(marks, "Marks", 4);
                 Assert.Equal(4, ((WorksheetPropertyWrapper)Find<PropertyGrid>(main, "gridWorksheet").SelectedObject).TotalMarks);
+
+                // A group taken off the toolbox takes its labels with it.
+                Toolbox toolbox = Find<Toolbox>(main, "toolbox1");
+                toolbox.Groups.Clear();
+                toolbox.Display();
+                Assert.Empty(toolbox.Controls);
             }
         }
 

@@ -114,6 +114,18 @@ namespace EducateMeWriter
         /// </summary>
         public void Display()
         {
+            // Labels of groups and items no longer listed leave the panel.
+            List<Label> listed = new List<Label>();
+            foreach (ToolboxGroup group in items)
+            {
+                listed.Add(group.lbl);
+                if (group.Items != null)
+                    foreach (ToolboxItem item in group.Items)
+                        listed.Add(item.lbl);
+            }
+            for (int c = Controls.Count - 1; c >= 0; c--)
+                if (!listed.Contains(Controls[c] as Label))
+                    Controls[c].Dispose();
             int ypos = 0;
             for (int i = 0; i < items.Count; i++)
             {

@@ -173,11 +173,14 @@ namespace EducateMeWriter.Designers
                 this.panDesigners.Controls.Remove(this.panelsFr[i]);
                 this.panDesigners.Controls.Remove(this.panelsRem[i]);
                 this.panelsRem[i].Click -= new EventHandler(this.btnR_Click);
+                this.panelsFr[i].Dispose();
+                this.panelsRem[i].Dispose();
                 this.panelsFr.RemoveAt(i);
                 // Operator i - 1 sits between fraction i - 1 and fraction i, so removing fraction
                 // i also removes the operator to its left, keeping one fewer operator than
                 // fractions.
                 this.panDesigners.Controls.Remove(this.panelsOp[i - 1]);
+                this.panelsOp[i - 1].Dispose();
                 this.panelsOp.RemoveAt(i - 1);
                 this.panelsRem.RemoveAt(i);
                 // Columns to the right of the removed one shift left by one step so the row stays

@@ -47,6 +47,15 @@ namespace EducateMe.Tests
         }
 
         [Fact]
+        public void S1_AnOldUsersTableGetsItsIDsAndKeepsItsRows()
+        {
+            using (ServiceHarness h = new ServiceHarness(new[] { "anna" }, "drop table users",
+                "create table users (username VARCHAR(65535), access VARCHAR(65535), timeleft INTEGER, lastcredit INTEGER, dailyallowance INTEGER, weekendallowance INTEGER, dailyrewardmax INTEGER, weekendrewardmax INTEGER, rewardstoday INTEGER, allowonlyuntil INTEGER)",
+                "insert into users (username, access, dailyallowance, weekendallowance) values ('anna', 'Child', 900000000, 900000000)"))
+                Assert.StartsWith("USERINFO:anna;Child;900000000;", h.Ask("MANAGE:USER:INFO;anna", "USERINFO:"));
+        }
+
+        [Fact]
         public void S2_TimeRunsOutAndTheChildIsLoggedOff()
         {
             using (ServiceHarness h = new ServiceHarness(new[] { "anna", "bob", "carl" }, Online,

@@ -420,7 +420,7 @@ namespace EducateMeService
             SQLiteDataReader r = this.GetTableStructure(table);
             List<string> columnnames = new List<string>();
             List<string> columntypes = new List<string>();
-            List<List<string>> data = new List<List<string>>(); // outer list: columns, inner list: rows
+            List<List<object>> data = new List<List<object>>(); // outer list: columns, inner list: rows
 
             string createstr = "CREATE TABLE " + table + " (" + keycolumn + " INTEGER PRIMARY KEY, ";
             while (r.Read())
@@ -432,7 +432,7 @@ namespace EducateMeService
 
                 columnnames.Add(colname);
                 columntypes.Add(coltype);
-                List<string> d = new List<string>();
+                List<object> d = new List<object>();
                 data.Add(d);
             }
             createstr = createstr.Substring(0, createstr.Length - 2) + ")";
@@ -445,10 +445,7 @@ namespace EducateMeService
 
                 for (int i = 0; i < columnnames.Count; i++)
                 {
-                    string val = r[columnnames[i]].ToString();
-                    if (columntypes[i] == "VARCHAR(65535)")
-                        val = "'" + val.Replace("'", "") + "'";
-                    data[i].Add(val);
+                    data[i].Add(r[columnnames[i]]);
                 }
             }
             r.Close(); r.Dispose();
@@ -464,12 +461,12 @@ namespace EducateMeService
                 // iterate rows
 
                 // add data to one row
-                List<string> d2 = new List<string>();
+                List<object> d2 = new List<object>();
                 for (int j = 0; j < columnnames.Count; j++)
                 {
                     d2.Add(data[j][i]);
                 }
-                this.Insert(table, columnnames.ToArray(), d2.ToArray());
+                this.NonQuery("INSERT INTO " + table + "(" + string.Join(",", columnnames) + ") VALUES(" + string.Join(",", columnnames.Select(c => "?")) + ")", d2.ToArray());
                 d2.Clear();
             }
 

@@ -1,4 +1,5 @@
 using System;
+using EducateMeCommon;
 using Xunit;
 
 namespace EducateMe.Tests
@@ -28,6 +29,10 @@ namespace EducateMe.Tests
                 Assert.Equal("NOCURRENTUSER", h.Ask("MANAGE:USER:CURRENT", "NOCURRENTUSER"));
                 h.LogIn("anna");
                 Assert.Equal("CURRENTUSER:anna", h.Ask("MANAGE:USER:CURRENT", "CURRENTUSER:"));
+                // a Windows account made after the start takes over from anna: it is kept, blocked
+                WindowsFunctions.WindowsAccount_Create("zed", "pw");
+                h.LogIn("zed");
+                Assert.Equal("CURRENTUSER:zed", h.Ask("MANAGE:USER:CURRENT", "CURRENTUSER:"));
 
                 Assert.Equal("DELUSER:OK", h.Ask("MANAGE:USER:DELETE;bob", "DELUSER:"));
                 Assert.Equal("", h.Windows("accounts/bob"));

@@ -240,7 +240,7 @@ namespace EducateMeService
                     currentuser = ua;
 
             if(username != null && username.Length > 0)
-                if(currentuser.Username == null || currentuser.Username.Value.Length == 0)
+                if(!Compare(currentuser.Username, username))
                     if(username == StringTable.b_administrator)
                         currentuser = new UserAccount(StringTable.b_dummy_admin_account, true, false, new TimeSpan(-1));
                     else

@@ -156,6 +156,9 @@ namespace EducateMe.Tests
                 h.LogIn("dad");
                 Assert.Equal("UC:True", h.Ask("UC", "UC:"));
                 Assert.Equal("ISADMIN:True", h.Ask("ISADMIN", "ISADMIN:"));
+                h.LogIn("");
+                h.LogIn("Administrator"); // the built-in one, without a Windows account the service listed
+                Assert.Equal("ISADMIN:True", h.Ask("ISADMIN", "ISADMIN:"));
             }
         }
 

@@ -242,7 +242,7 @@ namespace EducateMeService
             if(username != null && username.Length > 0)
                 if(!Compare(currentuser.Username, username))
                     if(username == StringTable.b_administrator)
-                        currentuser = new UserAccount(StringTable.b_dummy_admin_account, true, false, new TimeSpan(-1));
+                        currentuser = new UserAccount(StringTable.b_dummy_admin_account, false, true, new TimeSpan(-1));
                     else
                         currentuser = CreateAccount(username, false, true);
 

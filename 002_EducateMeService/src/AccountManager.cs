@@ -30,8 +30,7 @@ namespace EducateMeService
             }
             catch(Exception exc) {
                 // Only a failure whose message contains c_storedidnotload is handled: a service is
-                // started and the load retried once. Any other exception is swallowed, leaving
-                // users as far as RetrieveWindowsAccountsDoIt had filled it, possibly empty.
+                // started and the load retried once. Any other exception goes on to the caller.
                 if (exc.Message.Contains(StringTable.c_storedidnotload)) {
                     Server.Log(StringTable.b_service_rebooting);
                     WindowsFunctions.StartService(StringTable.c_wmi, 5000); // Restart service and try again
@@ -45,6 +44,8 @@ namespace EducateMeService
                         throw exc;
                     }
                 }
+                else
+                    throw;
             }
         }
         private void RetrieveWindowsAccountsDoIt(bool autoblock) {

@@ -47,6 +47,17 @@ namespace EducateMe.Tests
         }
 
         [Fact]
+        public void S1_ADatabaseWithNoFileYetIsMadeAndSavedEncrypted()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db");
+            Database db = new Database(file);
+            db.NonQuery("create table t (a);");
+            db.Close();
+            Assert.True(File.Exists(file + ".encrypted"));
+            File.Delete(file + ".encrypted");
+        }
+
+        [Fact]
         public void S1_AnOldUsersTableGetsItsIDsAndKeepsItsRows()
         {
             using (ServiceHarness h = new ServiceHarness(new[] { "anna" }, "drop table users",

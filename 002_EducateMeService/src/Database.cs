@@ -139,8 +139,12 @@ namespace EducateMeService
             }
 
             // Hide database file to prevent modifications and deletions
-            File.SetAttributes(sourcefile, FileAttributes.Hidden);
-            File.SetAttributes(destfile, FileAttributes.Hidden);
+            try
+            {
+                File.SetAttributes(sourcefile, FileAttributes.Hidden);
+                File.SetAttributes(destfile, FileAttributes.Hidden);
+            }
+            catch { }
 
             EducateMeCommon.WindowsFunctions.OwnFile(destfile);
             return Success;

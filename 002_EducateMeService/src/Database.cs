@@ -248,7 +248,7 @@ namespace EducateMeService
         /// Executes an SQLite query and returns a data reader
         /// </summary>
         /// <param name="sql">SQL Query</param>
-        /// <returns>Data reader, null on error</returns>
+        /// <returns>Data reader; an error is thrown on to the caller</returns>
         public SQLiteDataReader Query(string sql)
         {
             this.Open();
@@ -268,7 +268,7 @@ namespace EducateMeService
                 Console.WriteLine("Stack Trace: " + ex.StackTrace);
                 Console.Beep();
                 Console.Read();
-                return null;
+                throw;
             }
         }
         /// <summary>

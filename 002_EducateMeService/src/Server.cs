@@ -1102,6 +1102,7 @@ namespace EducateMeService
                             WorksheetManager.ReportResult(currentuser, ws, actualMark);
                             LogToTimeTrackerService(StringTable.zd);
                         }
+                        ws.Dispose();
 
                         if (WorksheetManager.NeedToUpload)
                         {

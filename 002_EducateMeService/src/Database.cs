@@ -139,8 +139,12 @@ namespace EducateMeService
             }
 
             // Hide database file to prevent modifications and deletions
-            File.SetAttributes(sourcefile, FileAttributes.Hidden);
-            File.SetAttributes(destfile, FileAttributes.Hidden);
+            try
+            {
+                File.SetAttributes(sourcefile, FileAttributes.Hidden);
+                File.SetAttributes(destfile, FileAttributes.Hidden);
+            }
+            catch { }
 
             EducateMeCommon.WindowsFunctions.OwnFile(destfile);
             return Success;
@@ -244,7 +248,7 @@ namespace EducateMeService
         /// Executes an SQLite query and returns a data reader
         /// </summary>
         /// <param name="sql">SQL Query</param>
-        /// <returns>Data reader, null on error</returns>
+        /// <returns>Data reader; an error is thrown on to the caller</returns>
         public SQLiteDataReader Query(string sql)
         {
             this.Open();
@@ -264,7 +268,7 @@ namespace EducateMeService
                 Console.WriteLine("Stack Trace: " + ex.StackTrace);
                 Console.Beep();
                 Console.Read();
-                return null;
+                throw;
             }
         }
         /// <summary>
@@ -420,7 +424,7 @@ namespace EducateMeService
             SQLiteDataReader r = this.GetTableStructure(table);
             List<string> columnnames = new List<string>();
             List<string> columntypes = new List<string>();
-            List<List<string>> data = new List<List<string>>(); // outer list: columns, inner list: rows
+            List<List<object>> data = new List<List<object>>(); // outer list: columns, inner list: rows
 
             string createstr = "CREATE TABLE " + table + " (" + keycolumn + " INTEGER PRIMARY KEY, ";
             while (r.Read())
@@ -432,7 +436,7 @@ namespace EducateMeService
 
                 columnnames.Add(colname);
                 columntypes.Add(coltype);
-                List<string> d = new List<string>();
+                List<object> d = new List<object>();
                 data.Add(d);
             }
             createstr = createstr.Substring(0, createstr.Length - 2) + ")";
@@ -445,10 +449,7 @@ namespace EducateMeService
 
                 for (int i = 0; i < columnnames.Count; i++)
                 {
-                    string val = r[columnnames[i]].ToString();
-                    if (columntypes[i] == "VARCHAR(65535)")
-                        val = "'" + val.Replace("'", "") + "'";
-                    data[i].Add(val);
+                    data[i].Add(r[columnnames[i]]);
                 }
             }
             r.Close(); r.Dispose();
@@ -464,12 +465,12 @@ namespace EducateMeService
                 // iterate rows
 
                 // add data to one row
-                List<string> d2 = new List<string>();
+                List<object> d2 = new List<object>();
                 for (int j = 0; j < columnnames.Count; j++)
                 {
                     d2.Add(data[j][i]);
                 }
-                this.Insert(table, columnnames.ToArray(), d2.ToArray());
+                this.NonQuery("INSERT INTO " + table + "(" + string.Join(",", columnnames) + ") VALUES(" + string.Join(",", columnnames.Select(c => "?")) + ")", d2.ToArray());
                 d2.Clear();
             }
 

@@ -142,6 +142,10 @@ namespace EducateMeService
             try
             {
                 File.SetAttributes(sourcefile, FileAttributes.Hidden);
+            }
+            catch { }
+            try
+            {
                 File.SetAttributes(destfile, FileAttributes.Hidden);
             }
             catch { }

@@ -384,11 +384,8 @@ namespace EducateMeCommon.Worksheets
         /// </summary>
         private void Scramble()
         {
-            bool done = false;
-            int most = 0;
-            foreach (KeyValuePair<string, string> pair in pairs)
-                most = Math.Max(most, Array.FindAll(pairs, p => p.Value == pair.Value).Length);
-            while (!done && most * 2 <= pairs.Length)
+            bool done = !CanScramble(Array.ConvertAll(pairs, p => p.Value));
+            while (!done)
             {
                 done = true;
                 for (int i = 0; i < lblRight.Length; i++)

@@ -218,14 +218,12 @@ namespace EducateMeCommon.Worksheets
         /// </summary>
         private void Scramble()
         {
-            bool done = false;
-            int most = 0;
-            foreach (string item in Answer)
-                most = Math.Max(most, Array.FindAll(Answer, a => a == item).Length);
+            // When one text fills more than half of the rows no order moves them all, so there is
+            // nothing to do.
+            bool done = !CanScramble(Answer);
             // Repeats whole passes until one pass finds no item sitting at its correct position.
-            // With zero or one label there is nothing to shuffle, and when one text fills more
-            // than half of the rows no order moves them all, so the loop does not run.
-            while (!done && lblAnswers.Count > 1 && most * 2 <= Answer.Length)
+            // With zero or one label there is nothing to shuffle, so the loop does not run.
+            while (!done && lblAnswers.Count > 1)
             {
                 done = true;
                 for (int i = 0; i < this.Answer.Length; i++)

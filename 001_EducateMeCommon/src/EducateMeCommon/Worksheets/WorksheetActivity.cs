@@ -90,6 +90,18 @@ namespace EducateMeCommon.Worksheets
         }
 
         /// <summary>
+        /// Whether the texts can be put in an order where none stands in its own place: not when
+        /// one text fills more than half of them (a single text, say).
+        /// </summary>
+        protected static bool CanScramble(string[] texts)
+        {
+            foreach (string text in texts)
+                if (Array.FindAll(texts, t => t == text).Length * 2 > texts.Length)
+                    return false;
+            return true;
+        }
+
+        /// <summary>
         /// Opens this activity's element and writes its type and marks; each subclass adds its own
         /// content and closes the element.
         /// </summary>

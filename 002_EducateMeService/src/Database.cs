@@ -427,7 +427,6 @@ namespace EducateMeService
         {
             SQLiteDataReader r = this.GetTableStructure(table);
             List<string> columnnames = new List<string>();
-            List<string> columntypes = new List<string>();
             List<List<object>> data = new List<List<object>>(); // outer list: columns, inner list: rows
 
             string createstr = "CREATE TABLE " + table + " (" + keycolumn + " INTEGER PRIMARY KEY, ";
@@ -439,7 +438,6 @@ namespace EducateMeService
 
 
                 columnnames.Add(colname);
-                columntypes.Add(coltype);
                 List<object> d = new List<object>();
                 data.Add(d);
             }
